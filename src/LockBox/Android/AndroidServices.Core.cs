@@ -6,7 +6,6 @@ using System.Text.Encodings.Web;
 using Android.OS;
 using LockBox;
 using LockBox.Licensing;
-using Java.Util;
 
 namespace LockBox.Android;
 
@@ -157,6 +156,33 @@ public sealed class AndroidOperation
             || CreatedDocumentUris.Count > 0;
 
     /// <summary>
+    /// Wipes the passwords and layer keys; the layers themselves stay so the setup can be reused.
+    /// </summary>
+    public void ClearSecrets()
+    {
+        MasterPassword = "";
+        DestructionPassword = null;
+        foreach (var layer in Layers) layer.Key = "";
+    }
+
+    /// <summary>
+    /// Drops every input that ContainsTerminalInputs looks at, once the job no longer needs them.
+    /// </summary>
+    public void ClearTerminalInputs()
+    {
+        ClearSecrets();
+        SourceTreeUri = "";
+        ContainerDocumentUris = [];
+        OutputTreeUri = "";
+        OutputName = "";
+        Layers = [];
+        DeleteSourceAfterSuccess = false;
+        ParentOperationId = null;
+        SelectedEntryPaths = [];
+        CreatedDocumentUris = [];
+    }
+
+    /// <summary>
     /// Produces an independent copy of this value.
     /// </summary>
     public AndroidOperation Copy() => new()
@@ -253,7 +279,7 @@ public sealed class AndroidScheduledTask
     public bool Enabled { get; set; } = true;
 
     /// <summary>Gets or sets the encrypt operation template.</summary>
-    public AndroidOperation Template { get; set; } = new() { Kind = AndroidOperationKind.Encrypt };
+    public AndroidOperation Template { get; set; } = new() { Kind = AndroidOperationKind.Create };
 
     /// <summary>
     /// Produces an independent copy of this value.

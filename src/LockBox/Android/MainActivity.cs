@@ -5,10 +5,8 @@ using Android.Content;
 using Android.Content.PM;
 using Android.Graphics;
 using Android.OS;
-using Android.Runtime;
 using Android.Views;
 using Android.Widget;
-using AndroidX.Core.Content;
 using LockBox;
 using LockBox.Android;
 using Operations;
@@ -109,7 +107,7 @@ public sealed partial class MainActivity : Activity
             throw new InvalidOperationException(Localizer.Translate("ErrorChooseSourceFolder"));
         if (string.IsNullOrWhiteSpace(_create.Operation.OutputTreeUri))
             throw new InvalidOperationException(Localizer.Translate("ErrorChooseOutputFolder"));
-        if (new TreeAccess(this).ContainsDocument(
+        if (new SafStorage(this).IsSameOrDescendantTree(
             _create.Operation.OutputTreeUri,
             _create.Operation.SourceTreeUri))
             throw new InvalidOperationException(Localizer.Translate("ErrorContainerInsideSourceChooseOther"));
@@ -198,8 +196,9 @@ public sealed partial class MainActivity : Activity
     {
         base.OnCreate(savedInstanceState);
         AppServices.Initialize(this);
+        Localizer.LanguageChanged += OnLanguageChanged;
         var recoveryRun = OperationRecoveryService.StartBackgroundRecovery();
-        var androidInterrupted = AppServices.Operations.ListRecoverable();
+        var androidInterrupted = AppServices.Operations.InterruptedForNotification();
         OperationService.CleanupInterruptedAsync(this);
         OperationService.ResumePending(this);
         // Marks the window secure so its contents, including typed passwords, stay out of
@@ -233,7 +232,7 @@ public sealed partial class MainActivity : Activity
             ?.SetMessage(Localizer.Translate("InterruptedOperationMessage"))
             ?.SetCancelable(false)
             ?.SetPositiveButton(Localizer.Translate("OkButton"), (_, _) =>
-                AppServices.Operations.Dismiss(ids))
+                AppServices.Operations.MarkInterruptionNoticeShown(ids))
             ?.Show();
     }
 
@@ -277,6 +276,7 @@ public sealed partial class MainActivity : Activity
         _schedulerExchangePassword = "";
         _create.ResetSecrets();
         _open.Clear();
+        Localizer.LanguageChanged -= OnLanguageChanged;
         base.OnDestroy();
     }
 
@@ -296,7 +296,7 @@ public sealed partial class MainActivity : Activity
             var uri = data.Data;
             // The tree grant is made persistable so background jobs can still reach the folder
             // after this activity ends.
-            new TreeAccess(this).PersistPermission(uri, data.Flags);
+            new SafStorage(this).PersistAccess(uri, data.Flags);
             AssignTreeResult(uri.ToString() ?? "");
             return;
         }
@@ -304,7 +304,7 @@ public sealed partial class MainActivity : Activity
         {
             var uris = ReadResultUris(data);
             // Each picked document gets its own persisted grant.
-            foreach (var uri in uris) new TreeAccess(this).PersistPermission(uri, data.Flags);
+            foreach (var uri in uris) new SafStorage(this).PersistAccess(uri, data.Flags);
             AssignDocumentResult(uris.Select(uri => uri.ToString() ?? "").ToList());
             return;
         }
@@ -457,14 +457,14 @@ public sealed partial class MainActivity : Activity
     // the job's status and kind.
     private void RenderOperation(Guid id)
     {
-        var operation = AppServices.Operations.Get(id);
+        var operation = AppServices.Operations.Find(id);
         if (operation is null) { ShowOperations(); return; }
         BeginScreen("operation", OperationKindName(operation.Kind));
         _currentOperationId = id;
         var progress = new ProgressBar(this, null, global::Android.Resource.Attribute.ProgressBarStyleHorizontal)
         {
             Max = 100,
-            Progress = (int)Math.Round(operation.Progress)
+            Progress = (int)Math.Round(operation.Progress * 100)
         };
         progress.ContentDescription = "OperationProgress";
         _content!.AddView(progress, FullWidth(Dp(30)));
@@ -501,8 +501,7 @@ public sealed partial class MainActivity : Activity
     }
 
     // At most one poll is pending at a time. Each tick redraws only while the operation screen is
-    // visible and the job is queued or running, and polling stops on its own once the job
-    // finishes.
+    // visible, and polling stops on its own once it has drawn the finished job.
     private void ScheduleOperationPoll()
     {
         if (_pollScheduled) return;
@@ -511,11 +510,12 @@ public sealed partial class MainActivity : Activity
         {
             _pollScheduled = false;
             if (_currentOperationId is not Guid id) return;
-            var operation = AppServices.Operations.Get(id);
-            if (_screen == "operation" && operation is not null && operation.Status is AndroidOperationStatus.Queued or AndroidOperationStatus.Running)
+            var operation = AppServices.Operations.Find(id);
+            if (_screen == "operation" && operation is not null)
             {
                 RenderOperation(id);
-                ScheduleOperationPoll();
+                if (operation.Status is AndroidOperationStatus.Queued or AndroidOperationStatus.Running)
+                    ScheduleOperationPoll();
             }
         }, 750);
     }
@@ -548,7 +548,7 @@ public sealed partial class MainActivity : Activity
     {
         if (intent?.Action != Intent.ActionView || intent.Data is null) return false;
         _open = new OpenState { ContainerUris = [intent.Data.ToString() ?? ""] };
-        new TreeAccess(this).PersistPermission(intent.Data, intent.Flags);
+        new SafStorage(this).PersistAccess(intent.Data, intent.Flags);
         ShowOpenSetup(false);
         return true;
     }
@@ -561,7 +561,7 @@ public sealed partial class MainActivity : Activity
         {
             case PickerTarget.SourceTree:
                 if (!string.IsNullOrWhiteSpace(_create.Operation.OutputTreeUri) &&
-                    new TreeAccess(this).ContainsDocument(_create.Operation.OutputTreeUri, uri))
+                    new SafStorage(this).IsSameOrDescendantTree(_create.Operation.OutputTreeUri, uri))
                 {
                     Message(Localizer.Translate("ErrorContainerInsideSourceChooseOther"));
                     break;
@@ -571,7 +571,7 @@ public sealed partial class MainActivity : Activity
                 break;
             case PickerTarget.OutputTree:
                 if (!string.IsNullOrWhiteSpace(_create.Operation.SourceTreeUri) &&
-                    new TreeAccess(this).ContainsDocument(uri, _create.Operation.SourceTreeUri))
+                    new SafStorage(this).IsSameOrDescendantTree(uri, _create.Operation.SourceTreeUri))
                 {
                     Message(Localizer.Translate("ErrorContainerInsideSourceChooseOther"));
                     break;

@@ -19,10 +19,10 @@ internal static class NotificationChannels
         // every start is harmless. Operations is Low so long-running progress does not make a
         // sound.
         manager!.CreateNotificationChannel(new NotificationChannel(Operations,
-            Loc.T("AndroidOperationsChannelName"), NotificationImportance.Low)
-        { Description = Loc.T("AndroidOperationsChannelDescription") });
+            Localizer.Translate("AndroidOperationsChannelName"), NotificationImportance.Low)
+        { Description = Localizer.Translate("AndroidOperationsChannelDescription") });
         manager.CreateNotificationChannel(new NotificationChannel(Scheduler,
-            Loc.T("AndroidSchedulerChannelName"), NotificationImportance.Default)
-        { Description = Loc.T("AndroidSchedulerChannelDescription") });
+            Localizer.Translate("AndroidSchedulerChannelName"), NotificationImportance.Default)
+        { Description = Localizer.Translate("AndroidSchedulerChannelDescription") });
     }
 }

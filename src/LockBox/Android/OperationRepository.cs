@@ -134,7 +134,7 @@ internal sealed class OperationRepository
 
             operation.Status = AndroidOperationStatus.Cancelled;
             operation.FinishedAt = DateTimeOffset.Now;
-            operation.Message = Loc.T("AndroidOperationCancelled");
+            operation.Message = Localizer.Translate("AndroidOperationCancelled");
             operation.ClearTerminalInputs();
             _store.Write(_state);
         }
@@ -152,7 +152,7 @@ internal sealed class OperationRepository
                 if (operation.Status == AndroidOperationStatus.Running)
                 {
                     operation.Status = AndroidOperationStatus.Failed;
-                    operation.Message = Loc.T("InterruptedOperationMessage");
+                    operation.Message = Localizer.Translate("InterruptedOperationMessage");
                     operation.Error = operation.Message;
                     operation.FinishedAt = DateTimeOffset.Now;
                     operation.WasInterrupted = true;
@@ -164,7 +164,7 @@ internal sealed class OperationRepository
 
                 // Finished jobs that are not awaiting recovery should hold no terminal inputs, so
                 // any left over are cleared here.
-                if ((operation.Status is AndroidOperationStatus.Succeeded or AndroidOperationStatus.Failed or AndroidOperationStatus.Cancelled) &&
+                if ((operation.Status is AndroidOperationStatus.Completed or AndroidOperationStatus.Failed or AndroidOperationStatus.Cancelled) &&
                     !operation.WasInterrupted &&
                     !operation.RecoveryCleanupPending &&
                     operation.ContainsTerminalInputs())

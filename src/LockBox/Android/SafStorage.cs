@@ -126,7 +126,7 @@ internal sealed class SafStorage
         CancellationToken cancellationToken)
     {
         if (uriValues.Count == 0)
-            throw new InvalidOperationException(Loc.T("ErrorChooseContainerPath"));
+            throw new InvalidOperationException(Localizer.Translate("ErrorChooseContainerPath"));
         Directory.CreateDirectory(targetDirectory);
         var paths = new List<string>();
         // Duplicate URIs are copied once; UniquePath gives same-named documents distinct files,
@@ -182,7 +182,7 @@ internal sealed class SafStorage
         // which may not truncate on every provider.
         await using Stream output = Resolver.OpenOutputStream(document, "rwt")
             ?? Resolver.OpenOutputStream(document, "w")
-            ?? throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + GetDisplayName(document) + ")");
+            ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + GetDisplayName(document) + ")");
         await input.CopyToAsync(output, 1024 * 1024, cancellationToken);
         await output.FlushAsync(cancellationToken);
     }
@@ -284,7 +284,7 @@ internal sealed class SafStorage
             }
         }
         if (failures.Count > 0)
-            throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + string.Join(", ", failures.Take(10)) + ")");
+            throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + string.Join(", ", failures.Take(10)) + ")");
     }
 
     private async Task CopyDocumentChildrenAsync(
@@ -299,7 +299,7 @@ internal sealed class SafStorage
         if (depth > MaxTraversalDepth
             || !traversal.VisitedDocuments.Add(parentDocument.ToString() ?? ""))
         {
-            throw new IOException(Loc.T("ErrorMessageGeneric"));
+            throw new IOException(Localizer.Translate("ErrorMessageGeneric"));
         }
 
         foreach (SafDocument child in QueryChildren(parentDocument))
@@ -309,7 +309,7 @@ internal sealed class SafStorage
             // MaxDocumentsPerTree.
             traversal.DocumentCount++;
             if (traversal.DocumentCount > MaxDocumentsPerTree)
-                throw new IOException(Loc.T("ErrorMessageGeneric"));
+                throw new IOException(Localizer.Translate("ErrorMessageGeneric"));
             string name = SafDocumentName.Sanitize(child.DisplayName);
             string path = UniquePath(targetDirectory, name);
             if (child.IsDirectory)
@@ -332,7 +332,7 @@ internal sealed class SafStorage
         int depth = 0)
     {
         if (depth > MaxTraversalDepth)
-            throw new IOException(Loc.T("ErrorMessageGeneric"));
+            throw new IOException(Localizer.Translate("ErrorMessageGeneric"));
 
         foreach (string directory in Directory.EnumerateDirectories(sourceDirectory))
         {
@@ -341,7 +341,7 @@ internal sealed class SafStorage
             // folder's name stops the copy.
             SafDocument? existing = FindChild(parentDocument, Path.GetFileName(directory));
             if (existing is not null && !existing.IsDirectory)
-                throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + Path.GetFileName(directory) + ")");
+                throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + Path.GetFileName(directory) + ")");
             Uri? child = existing?.Uri;
             if (child is null)
             {
@@ -354,7 +354,7 @@ internal sealed class SafStorage
                     createdDocument?.Invoke(child.ToString()!);
             }
             if (child is null)
-                throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + Path.GetFileName(directory) + ")");
+                throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + Path.GetFileName(directory) + ")");
             await CopyDirectoryContentsAsync(directory, child, cancellationToken, createdDocument, depth + 1);
         }
 
@@ -386,7 +386,7 @@ internal sealed class SafStorage
         // An existing document with the target name is never overwritten; the name match ignores
         // case.
         if (FindChild(parentDocument, outputName) is not null)
-            throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + outputName + ")");
+            throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + outputName + ")");
 
         // Write to an unreserved temporary document first, then attempt an atomic
         // provider rename. Providers that do not support rename fall back to a
@@ -396,7 +396,7 @@ internal sealed class SafStorage
             Resolver,
             parentDocument,
             mime,
-            temporaryName) ?? throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + outputName + ")");
+            temporaryName) ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + outputName + ")");
         // The staging document is reported at once so a caller can still clean it up if this
         // process is interrupted.
         createdDocument?.Invoke(stagingDocument.ToString()!);
@@ -437,7 +437,7 @@ internal sealed class SafStorage
         // Without rename support the data is written a second time into a newly created final
         // document.
         Uri outputDocument = DocumentsContract.CreateDocument(Resolver, parentDocument, mime, outputName)
-            ?? throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + outputName + ")");
+            ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + outputName + ")");
         createdDocument?.Invoke(outputDocument.ToString()!);
         try
         {
@@ -467,7 +467,7 @@ internal sealed class SafStorage
             1024 * 1024,
             FileOptions.Asynchronous | FileOptions.SequentialScan);
         await using Stream output = Resolver.OpenOutputStream(outputDocument, "w")
-            ?? throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + outputName + ")");
+            ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + outputName + ")");
         await input.CopyToAsync(output, 1024 * 1024, cancellationToken);
         await output.FlushAsync(cancellationToken);
     }
@@ -475,7 +475,7 @@ internal sealed class SafStorage
     private async Task CopyDocumentToFileAsync(Uri documentUri, string outputPath, CancellationToken cancellationToken)
     {
         await using Stream input = Resolver.OpenInputStream(documentUri)
-            ?? throw new IOException(Loc.T("ErrorMessageGeneric") + " (" + GetDisplayName(documentUri) + ")");
+            ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + GetDisplayName(documentUri) + ")");
         // CreateNew fails instead of overwriting if the path appeared after UniquePath chose it.
         await using var output = new FileStream(
             outputPath,
@@ -500,7 +500,7 @@ internal sealed class SafStorage
             // The limit is checked before adding, so a directory can yield at most
             // MaxChildrenPerDirectory entries.
             if (values.Count >= MaxChildrenPerDirectory)
-                throw new IOException(Loc.T("ErrorMessageGeneric"));
+                throw new IOException(Localizer.Translate("ErrorMessageGeneric"));
             string? id = cursor.GetString(0);
             // Rows without a document id cannot be addressed and are skipped.
             if (string.IsNullOrWhiteSpace(id))
@@ -524,7 +524,7 @@ internal sealed class SafStorage
         => DocumentsContract.BuildDocumentUriUsingTree(treeUri, DocumentsContract.GetTreeDocumentId(treeUri))!;
 
     private static Uri ParseUri(string value)
-        => Uri.Parse(value) ?? throw new InvalidOperationException(Loc.T("ErrorMessageGeneric"));
+        => Uri.Parse(value) ?? throw new InvalidOperationException(Localizer.Translate("ErrorMessageGeneric"));
 
     private static string UniquePath(string directory, string fileName)
     {

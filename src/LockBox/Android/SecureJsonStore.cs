@@ -1,11 +1,10 @@
 using System.Security.Cryptography;
-using System.Text.Json.Serialization;
 using System.Text.Json;
 using Android.Security.Keystore;
 using Java.Security;
-using Java.Security.Spec;
 using Javax.Crypto;
 using Javax.Crypto.Spec;
+using CipherMode = Javax.Crypto.CipherMode;
 
 namespace LockBox.Android;
 

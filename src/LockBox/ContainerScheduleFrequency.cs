@@ -1,0 +1,8 @@
+namespace LockBox;
+
+public enum ContainerScheduleFrequency
+{
+    Daily,
+    Weekly,
+    Monthly
+}

@@ -1,0 +1,7 @@
+namespace LockBox.Licensing;
+
+public enum LicenseEdition
+{
+    Free,
+    Pro
+}

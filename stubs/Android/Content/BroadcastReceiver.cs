@@ -1,0 +1,24 @@
+// Stands in for the Android platform: a receiver that AlarmManager.DeliverDue creates for each due alarm.
+namespace Android.Content;
+
+[AttributeUsage(AttributeTargets.Class)]
+public sealed class BroadcastReceiverAttribute : Attribute
+{
+    public bool Enabled { get; set; }
+    public bool Exported { get; set; }
+}
+
+public abstract class BroadcastReceiver : Java.Lang.Object
+{
+    public abstract void OnReceive(Context? context, Intent? intent);
+
+    // Nothing here ends the process after OnReceive, so the pending result has nothing to release.
+    public PendingResult GoAsync() => new();
+
+    public class PendingResult : Java.Lang.Object
+    {
+        public void Finish()
+        {
+        }
+    }
+}

@@ -1,0 +1,24 @@
+// Stands in for the Android platform: package-manager enums the manifest attributes and permission checks use.
+namespace Android.Content.PM;
+
+public enum Permission
+{
+    Denied = -1,
+    Granted = 0
+}
+
+public enum LaunchMode
+{
+    Multiple = 0,
+    SingleTop = 1,
+    SingleTask = 2,
+    SingleInstance = 3
+}
+
+[Flags]
+public enum ConfigChanges
+{
+    Orientation = 0x80,
+    UiMode = 0x200,
+    ScreenSize = 0x400
+}

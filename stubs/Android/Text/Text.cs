@@ -1,0 +1,29 @@
+// Stands in for the Android platform: input types, the length filter and the text-changed arguments of text fields.
+namespace Android.Text;
+
+[Flags]
+public enum InputTypes
+{
+    ClassText = 0x1,
+    ClassNumber = 0x2,
+    TextVariationPassword = 0x80,
+    NumberFlagDecimal = 0x2000,
+    TextFlagMultiLine = 0x20000
+}
+
+public interface IInputFilter
+{
+}
+
+public class InputFilterLengthFilter(int max) : Java.Lang.Object, IInputFilter
+{
+    public int Max { get; } = max;
+}
+
+public class TextChangedEventArgs : EventArgs
+{
+    public TextChangedEventArgs(IEnumerable<char>? text, int start, int before, int after) => Text = text;
+
+    // The text itself, so ToString() and string.Concat both give it, as a CharSequence's would.
+    public IEnumerable<char>? Text { get; }
+}
