@@ -17,20 +17,23 @@ public sealed class HostSession
 {
     private const ActivityFlags PickerGrant = ActivityFlags.GrantReadUriPermission
         | ActivityFlags.GrantWriteUriPermission | ActivityFlags.GrantPersistableUriPermission;
-    private const string Authority = DocumentsContract.ExternalStorageAuthority;
 
     private readonly Type _launcher;
     private readonly StringBuilder _output = new();
     private Dictionary<int, string> _notifications = [];
     private Activity? _activity;
-    private int _toasts;
-    private int _started;
+    private int _toasts, _started;
     private string? _clip;
 
     public HostSession(string dataDirectory, string storageDirectory)
     {
         HostDevice.Start(dataDirectory, storageDirectory);
-        _launcher = FindLauncher();
+        Assembly.Load("LockBox");
+        var platform = typeof(Activity).Assembly.GetName().Name;
+        _launcher = AppDomain.CurrentDomain.GetAssemblies()
+            .Where(assembly => assembly.GetReferencedAssemblies().Any(reference => reference.Name == platform))
+            .SelectMany(assembly => assembly.GetTypes())
+            .First(type => type.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
         Launch(new Intent("android.intent.action.MAIN"));
     }
 
@@ -40,69 +43,61 @@ public sealed class HostSession
     public string Execute(string line)
     {
         _output.Clear();
-        var (verb, rest) = Split(line.TrimStart().TrimEnd('\r', '\n'));
+        var (verb, rest) = Split(line.Trim());
         try { Run(verb, rest); }
         catch (HostError error) { _output.AppendLine("! " + error.Message); }
-        if (Quit) return _output.ToString();
-        Settle();
+        if (Quit) return "";
+        Looper.RunDue();
+        if (AlarmManager.DeliverDue() > 0) Looper.RunDue();
+        if (_activity is { IsFinishing: true, IsDestroyed: false }) _activity.PerformDestroy();
         PrintScreen();
         return _output.ToString();
     }
 
     private void Run(string verb, string rest)
     {
+        var (id, argument) = Split(rest);
         switch (verb)
         {
             case "tap": Find<View>(rest).PerformClick(); break;
             case "check": Find<CompoundButton>(rest).PerformClick(); break;
-            case "type":
-            {
-                var (id, text) = Split(rest);
-                Find<EditText>(id).Text = text;
-                break;
-            }
+            case "type": Find<EditText>(id).Text = argument; break;
             case "select":
-            {
-                var (id, index) = Split(rest);
                 var spinner = Find<Spinner>(id);
-                if (!int.TryParse(index, out var position) || position < 0 || position >= (spinner.Adapter?.Count ?? 0))
-                    throw new HostError($"{id} has no choice {index}");
+                if (!int.TryParse(argument, out var position) || position < 0 || position >= (spinner.Adapter?.Count ?? 0))
+                    throw new HostError($"{id} has no choice {argument}");
                 spinner.Choose(position);
                 break;
-            }
-            case "press": Press(rest); break;
-            case "pick-folder":
-                Answer(Intent.ActionOpenDocumentTree, () => Result(DocumentsContract.BuildTreeDocumentUri(Authority, DocumentId(rest, true))));
+            case "press":
+                var dialog = AlertDialog.Open.LastOrDefault() ?? throw new HostError("no dialog is open");
+                var button = dialog.Buttons.FirstOrDefault(button => button.Text == rest);
+                dialog.Press(button.Text is null ? throw new HostError("no button " + rest) : button.Which);
                 break;
+            case "pick-folder": Answer(Intent.ActionOpenDocumentTree, () => Result(DocumentsContract.BuildTreeDocumentUri(
+                DocumentsContract.ExternalStorageAuthority, DocumentId(rest, true)))); break;
             case "pick-files": Answer(Intent.ActionOpenDocument, () => PickFiles(rest)); break;
             case "pick-new": Answer(Intent.ActionCreateDocument, () => PickNew(rest)); break;
-            case "cancel-picker":
-                PendingRequest();
-                Alive().DispatchActivityResult(Android.App.Result.Canceled, null);
-                Alive().PerformResume();
-                break;
+            case "cancel-picker": Answer(null, () => null); break;
             case "open-file": OpenFile(rest); break;
-            case "back": Back(); break;
+            // The back key closes a cancelable dialog first; one that is not cancelable ignores it.
+            case "back" when AlertDialog.Open.LastOrDefault() is { } top:
+                if (top.Cancelable) top.Dismiss();
+                break;
+            case "back": Alive().OnBackPressed(); break;
             case "wait":
-                if (!double.TryParse(rest, CultureInfo.InvariantCulture, out var seconds) || seconds < 0)
-                    throw new HostError("wait takes seconds");
-                Wait(TimeSpan.FromSeconds(seconds));
+                if (!double.TryParse(rest, CultureInfo.InvariantCulture, out var seconds)) throw new HostError("wait takes seconds");
+                // Real time passes for background jobs while the main thread runs its queue and due alarms go off.
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                while (clock.Elapsed.TotalSeconds < seconds)
+                {
+                    Looper.RunFor(TimeSpan.FromSeconds(Math.Min(0.1, seconds - clock.Elapsed.TotalSeconds)));
+                    AlarmManager.DeliverDue();
+                }
                 break;
             case "screen" or "": break;
             case "quit": Quit = true; break;
             default: throw new HostError("unknown command " + verb);
         }
-    }
-
-    private static Type FindLauncher()
-    {
-        Assembly.Load("LockBox");
-        var platform = typeof(Activity).Assembly.GetName().Name;
-        return AppDomain.CurrentDomain.GetAssemblies()
-            .Where(assembly => assembly.GetReferencedAssemblies().Any(reference => reference.Name == platform))
-            .SelectMany(assembly => assembly.GetTypes())
-            .FirstOrDefault(type => type.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true)
-            ?? throw new InvalidOperationException("No activity has [Activity(MainLauncher = true)].");
     }
 
     private void Launch(Intent intent)
@@ -118,55 +113,34 @@ public sealed class HostSession
     // Touches reach only the topmost dialog while one is open, and never a disabled view.
     private T Find<T>(string id) where T : View
     {
-        var activity = Alive();
+        var content = Alive().ContentView;
         var dialog = AlertDialog.Open.LastOrDefault();
-        var view = Walk(dialog is null ? activity.ContentView : dialog.View).FirstOrDefault(view => view.ContentDescription == id);
+        var view = Walk(dialog is null ? content : dialog.View).FirstOrDefault(view => view.ContentDescription == id);
         if (view is null)
-            throw new HostError(dialog is not null && Walk(activity.ContentView).Any(view => view.ContentDescription == id)
-                ? "a dialog is open" : "no view " + id);
+            throw new HostError(dialog is not null && Walk(content).Any(view => view.ContentDescription == id) ? "a dialog is open" : "no view " + id);
         if (view is not T found) throw new HostError($"{id} is a {TypeName(view)}");
-        if (!found.Enabled) throw new HostError(id + " is disabled");
-        return found;
+        return found.Enabled ? found : throw new HostError(id + " is disabled");
     }
 
-    private static void Press(string text)
+    // The picker's answer (none when it is cancelled) arrives just before the activity resumes.
+    private void Answer(string? action, Func<Intent?> result)
     {
-        var dialog = AlertDialog.Open.LastOrDefault() ?? throw new HostError("no dialog is open");
-        var button = dialog.Buttons.FirstOrDefault(button => button.Text == text);
-        if (button.Text is null) throw new HostError("the dialog has no button " + text);
-        dialog.Press(button.Which);
-    }
-
-    // The back key closes a cancelable dialog first; a dialog that is not cancelable ignores it.
-    private void Back()
-    {
-        if (AlertDialog.Open.LastOrDefault() is { } dialog)
-        {
-            if (dialog.Cancelable) dialog.Dismiss();
-            return;
-        }
-        Alive().OnBackPressed();
-    }
-
-    private (Intent Intent, int RequestCode) PendingRequest()
-        => Alive().PendingRequest ?? throw new HostError("no picker is open");
-
-    // The picker's answer arrives just before the activity resumes, as when the picker activity closes.
-    private void Answer(string action, Func<Intent> result)
-    {
-        var asked = PendingRequest().Intent.Action;
-        if (asked != action) throw new HostError("the open picker is " + asked);
-        Alive().DispatchActivityResult(Android.App.Result.Ok, result());
+        var asked = (Alive().PendingRequest ?? throw new HostError("no picker is open")).Intent.Action;
+        if (action is not null && asked != action) throw new HostError("the open picker is " + asked);
+        var data = result();
+        Alive().DispatchActivityResult(data is null ? Android.App.Result.Canceled : Android.App.Result.Ok, data);
         Alive().PerformResume();
     }
 
     private static Intent Result(Android.Net.Uri? uri) => new Intent().SetData(uri).AddFlags(PickerGrant);
 
+    private static Android.Net.Uri Document(string path)
+        => DocumentsContract.BuildDocumentUri(DocumentsContract.ExternalStorageAuthority, DocumentId(path, false))!;
+
     // One document comes in Data, several in ClipData, as the system picker answers.
     private static Intent PickFiles(string paths)
     {
-        var uris = paths.Split(' ', StringSplitOptions.RemoveEmptyEntries)
-            .Select(path => DocumentsContract.BuildDocumentUri(Authority, DocumentId(path, false))).ToList();
+        var uris = paths.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(Document).ToList();
         if (uris.Count < 2) return Result(uris.FirstOrDefault() ?? throw new HostError("name a file"));
         var clip = new ClipData(null, ["*/*"], new ClipData.Item(uris[0]));
         foreach (var uri in uris.Skip(1)) clip.AddItem(new ClipData.Item(uri));
@@ -175,18 +149,16 @@ public sealed class HostSession
 
     private static Intent PickNew(string path)
     {
-        var full = Path.GetFullPath(Path.Combine(HostDevice.StorageDirectory, path));
+        var full = Path.Combine(HostDevice.StorageDirectory, path);
         if (!Directory.Exists(Path.GetDirectoryName(full))) throw new HostError("no folder for " + path);
         File.WriteAllBytes(full, []);
-        return Result(DocumentsContract.BuildDocumentUri(Authority, DocumentId(path, false)));
+        return Result(Document(path));
     }
 
     // A file manager hands the document to the running activity (single top), or starts the app with it.
     private void OpenFile(string path)
     {
-        var intent = new Intent(Intent.ActionView)
-            .SetData(DocumentsContract.BuildDocumentUri(Authority, DocumentId(path, false)))
-            .AddFlags(ActivityFlags.GrantReadUriPermission);
+        var intent = new Intent(Intent.ActionView).SetData(Document(path)).AddFlags(ActivityFlags.GrantReadUriPermission);
         if (_activity is not { IsDestroyed: false } activity)
         {
             Launch(intent);
@@ -199,28 +171,10 @@ public sealed class HostSession
     private static string DocumentId(string path, bool folder)
     {
         var full = Path.GetFullPath(Path.Combine(HostDevice.StorageDirectory, path));
-        var relative = Path.GetRelativePath(HostDevice.StorageDirectory, full).Replace(Path.DirectorySeparatorChar, '/');
-        if (relative.StartsWith("..", StringComparison.Ordinal) || (folder ? !Directory.Exists(full) : !File.Exists(full)))
+        var relative = Path.GetRelativePath(HostDevice.StorageDirectory, full).Replace('\\', '/');
+        if (relative.StartsWith("..") || (folder ? !Directory.Exists(full) : !File.Exists(full)))
             throw new HostError((folder ? "no folder " : "no file ") + path);
         return "primary:" + (relative == "." ? "" : relative);
-    }
-
-    // Real time passes for background jobs while the main thread runs its queue and due alarms go off.
-    private static void Wait(TimeSpan span)
-    {
-        var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (clock.Elapsed < span)
-        {
-            Looper.RunFor(TimeSpan.FromMilliseconds(Math.Min(100, (span - clock.Elapsed).TotalMilliseconds)));
-            AlarmManager.DeliverDue();
-        }
-    }
-
-    private void Settle()
-    {
-        Looper.RunDue();
-        if (AlarmManager.DeliverDue() > 0) Looper.RunDue();
-        if (_activity is { IsFinishing: true, IsDestroyed: false } finishing) finishing.PerformDestroy();
     }
 
     private void PrintScreen()
@@ -265,10 +219,10 @@ public sealed class HostSession
         var state = view switch
         {
             EditText field => " = " + (field.InputType.HasFlag(InputTypes.TextVariationPassword) && field.Text != "" ? "****" : field.Text),
-            CompoundButton box => (box.Checked ? " [x] " : " [ ] ") + Quote(box.Text),
-            TextView text => " " + Quote(text.Text),
-            Spinner spinner => " = " + (spinner.SelectedItemPosition < 0 ? "(none)"
-                : $"{spinner.Adapter!.GetItem(spinner.SelectedItemPosition)} ({spinner.SelectedItemPosition})"),
+            CompoundButton box => (box.Checked ? " [x] \"" : " [ ] \"") + Escape(box.Text) + "\"",
+            TextView text => " \"" + Escape(text.Text) + "\"",
+            Spinner { SelectedItemPosition: var position } spinner
+                => " = " + (position < 0 ? "(none)" : $"{spinner.Adapter!.GetItem(position)} ({position})"),
             ProgressBar bar => $" {bar.Progress}/{bar.Max}",
             ViewGroup group when !group.HasClickHandler => null,
             _ => ""
@@ -282,9 +236,8 @@ public sealed class HostSession
     {
         if (view is null || view.Visibility != ViewStates.Visible) yield break;
         yield return view;
-        if (view is not ViewGroup group) yield break;
-        for (var index = 0; index < group.ChildCount; index++)
-            foreach (var child in Walk(group.GetChildAt(index))) yield return child;
+        for (var index = 0; index < (view as ViewGroup)?.ChildCount; index++)
+            foreach (var child in Walk(((ViewGroup)view).GetChildAt(index))) yield return child;
     }
 
     // The app's own subclasses print as the platform view they extend.
@@ -294,8 +247,6 @@ public sealed class HostSession
         while (type.Namespace is not ("Android.Widget" or "Android.Views")) type = type.BaseType!;
         return type.Name;
     }
-
-    private static string Quote(string? text) => "\"" + Escape(text) + "\"";
 
     private static string Escape(string? text) => (text ?? "").Replace("\n", "\\n");
 

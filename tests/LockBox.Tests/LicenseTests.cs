@@ -8,7 +8,8 @@ namespace LockBox.Tests;
 
 public sealed class LicenseTests
 {
-    public LicenseTests() => AndroidLicenseManager.Initialize(global::Android.App.Application.Context);
+    // The fixture's AppServices.Initialize also starts the licence, on the test process's device.
+    public LicenseTests() => DeviceFixture.Start();
 
     [Theory]
     [InlineData("malformed")]

@@ -11,9 +11,7 @@ public readonly record struct Color(byte A, byte R, byte G, byte B)
 public enum TypefaceStyle
 {
     Normal = 0,
-    Bold = 1,
-    Italic = 2,
-    BoldItalic = 3
+    Bold = 1
 }
 
 public class Typeface : Java.Lang.Object

@@ -5,10 +5,7 @@ namespace Android.Text;
 public enum InputTypes
 {
     ClassText = 0x1,
-    ClassNumber = 0x2,
-    TextVariationPassword = 0x80,
-    NumberFlagDecimal = 0x2000,
-    TextFlagMultiLine = 0x20000
+    TextVariationPassword = 0x80
 }
 
 public interface IInputFilter

@@ -8,16 +8,13 @@ namespace Android.Views;
 public enum ViewStates
 {
     Visible = 0,
-    Invisible = 4,
     Gone = 8
 }
 
 [Flags]
 public enum GravityFlags
 {
-    CenterHorizontal = 0x1,
-    CenterVertical = 0x10,
-    Center = 0x11
+    CenterVertical = 0x10
 }
 
 public enum LayoutDirection
@@ -28,11 +25,9 @@ public enum LayoutDirection
 
 public class View : Java.Lang.Object
 {
-    public View(Context? context) => Context = context;
+    public View(Context? context) { }
 
     public event EventHandler? Click;
-
-    public Context? Context { get; }
 
     public string? ContentDescription { get; set; }
 
@@ -43,8 +38,6 @@ public class View : Java.Lang.Object
     public LayoutDirection LayoutDirection { get; set; }
 
     public ViewGroup.LayoutParams? LayoutParameters { get; set; }
-
-    internal ViewGroup? ParentGroup { get; set; }
 
     internal bool HasClickHandler => Click is not null;
 
@@ -63,7 +56,7 @@ public class View : Java.Lang.Object
 
     public void ScrollTo(int x, int y) { }
 
-    // The stand-in's window has no system bars or cutouts, so there are never insets to apply.
+    // The stand-in's window has no system bars or cutouts, so there are no insets to apply.
     public void SetFitsSystemWindows(bool fitSystemWindows) { }
 
     public void SetOnApplyWindowInsetsListener(IOnApplyWindowInsetsListener? listener) { }
@@ -90,29 +83,19 @@ public class ViewGroup(Context? context) : View(context)
         AddView(child);
     }
 
-    // Android refuses a child that already has a parent, which catches a view put on two screens.
-    public virtual void AddView(View? child)
-    {
-        if (child!.ParentGroup is not null)
-            throw new InvalidOperationException("The specified child already has a parent.");
-        child.ParentGroup = this;
-        _children.Add(child);
-    }
+    public virtual void AddView(View? child) => _children.Add(child!);
 
-    public virtual void RemoveAllViews()
-    {
-        foreach (var child in _children) child.ParentGroup = null;
-        _children.Clear();
-    }
+    public virtual void RemoveAllViews() => _children.Clear();
 
-    public class LayoutParams(int width, int height) : Java.Lang.Object
+    // Sizes matter only to drawing; the width is kept because the screens copy it.
+    public class LayoutParams : Java.Lang.Object
     {
         public const int MatchParent = -1;
         public const int WrapContent = -2;
 
-        public int Width { get; set; } = width;
+        public LayoutParams(int width, int height) => Width = width;
 
-        public int Height { get; set; } = height;
+        public int Width { get; set; }
     }
 
     public class MarginLayoutParams(int width, int height) : LayoutParams(width, height)

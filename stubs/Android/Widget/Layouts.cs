@@ -21,9 +21,7 @@ public class LinearLayout(Context? context) : ViewGroup(context)
     {
         public LayoutParams(int width, int height) : base(width, height) { }
 
-        public LayoutParams(int width, int height, float weight) : base(width, height) => Weight = weight;
-
-        public float Weight { get; set; }
+        public LayoutParams(int width, int height, float weight) : base(width, height) { }
     }
 }
 

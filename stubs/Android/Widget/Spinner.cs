@@ -27,12 +27,11 @@ public class ArrayAdapter<T> : Java.Lang.Object, ISpinnerAdapter
 
 public abstract class AdapterView(Context? context) : ViewGroup(context)
 {
-    public class ItemSelectedEventArgs(AdapterView? parent, View? view, int position, long id) : EventArgs
+    public class ItemSelectedEventArgs : EventArgs
     {
-        public AdapterView? Parent { get; } = parent;
-        public View? View { get; } = view;
-        public int Position { get; } = position;
-        public long Id { get; } = id;
+        public ItemSelectedEventArgs(AdapterView? parent, View? view, int position, long id) => Position = position;
+
+        public int Position { get; }
     }
 }
 

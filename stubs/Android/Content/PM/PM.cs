@@ -10,9 +10,7 @@ public enum Permission
 public enum LaunchMode
 {
     Multiple = 0,
-    SingleTop = 1,
-    SingleTask = 2,
-    SingleInstance = 3
+    SingleTop = 1
 }
 
 [Flags]
