@@ -12,12 +12,10 @@ public sealed class Resource
     {
         public const int IcLockIdleAlarm = 0x0108002e;
         public const int StatSysDownload = 0x01080081;
-        public const int IcDialogInfo = 0x0108009b;
     }
 
     public sealed class Layout
     {
-        public const int SimpleListItem1 = 0x01090003;
         public const int SimpleSpinnerDropDownItem = 0x01090009;
     }
 }
