@@ -122,7 +122,7 @@ public class OperationServiceTests
     public async Task CancelledJobEndsCancelledWithNoOutput()
     {
         var source = DeviceFixture.Folder("cancel-src");
-        File.WriteAllBytes(DeviceFixture.StoragePath("cancel-src/big.bin"), new byte[64 * 1024 * 1024]);
+        File.WriteAllBytes(DeviceFixture.StoragePath("cancel-src/big.bin"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(64 * 1024 * 1024));
         var id = OperationService.Enqueue(Application.Context, CreateJob(source, DeviceFixture.Folder("cancel-out"), "cancel", "key-1", "key-2", "key-3"));
         while (AppServices.Operations.Find(id)!.Status == AndroidOperationStatus.Queued) await Task.Delay(10);
 

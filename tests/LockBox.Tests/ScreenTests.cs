@@ -86,7 +86,7 @@ public class ScreenTests
     public void JobsListCancelsARunningJob()
     {
         DeviceFixture.Folder("screen-cancel-src");
-        File.WriteAllBytes(DeviceFixture.StoragePath("screen-cancel-src/big.bin"), new byte[64 * 1024 * 1024]);
+        File.WriteAllBytes(DeviceFixture.StoragePath("screen-cancel-src/big.bin"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(64 * 1024 * 1024));
         DeviceFixture.Folder("screen-cancel-out");
         Do("tap CreateButton", "tap SourceFolderButton", "pick-folder screen-cancel-src", "tap OutputFolderButton", "pick-folder screen-cancel-out",
             "type MasterPasswordTextBox master-1", "type MasterPasswordConfirmTextBox master-1", "type LayerKey1 key-1", "tap CreateStartButton",
