@@ -78,7 +78,7 @@ public sealed partial class MainActivity
         BoundInput(Localizer.Translate("MasterPasswordLabel"), "MasterPasswordTextBox", true, 512, operation.MasterPassword, value => operation.MasterPassword = value);
         BoundInput(Localizer.Translate("ConfirmPasswordLabel"), "MasterPasswordConfirmTextBox", true, 512, _create.Confirmation, value => _create.Confirmation = value);
         BoundInput(Localizer.Translate("ContainerDestructionPasswordLabel"), "DestructionPasswordTextBox", true, 512, operation.DestructionPassword ?? "", value => operation.DestructionPassword = value);
-        var destructionConfirmation = BoundInput(Localizer.Translate("ConfirmPasswordLabel"), "DestructionPasswordConfirmTextBox", true, 512, "", _ => { });
+        BoundInput(Localizer.Translate("ConfirmPasswordLabel"), "DestructionPasswordConfirmTextBox", true, 512, _create.DestructionConfirmation, value => _create.DestructionConfirmation = value);
 
         var maximum = ContainerEngine.MaxLayers(AndroidLicenseManager.Current.Edition);
         var layerCount = Input(Localizer.Translate("LayerCountLabel"), "LayerCountTextBox", false, 3);
@@ -122,7 +122,7 @@ public sealed partial class MainActivity
                 _create.LayerCount = ParseLayerCount(layerCount.Text ?? "", maximum);
                 operation.PaddingBytes = ParseSize(padding.Text ?? "", paddingUnit.SelectedItemPosition);
                 operation.SplitPartSizeBytes = ParseSize(split.Text ?? "", splitUnit.SelectedItemPosition);
-                ValidateCreateSetup(destructionConfirmation.Text ?? "");
+                ValidateCreateSetup(_create.DestructionConfirmation);
                 if (operation.Layers.Count != _create.LayerCount)
                     throw new InvalidOperationException(Localizer.Translate("ErrorApplyLayerCount"));
                 foreach (var layer in operation.Layers)
@@ -248,7 +248,7 @@ public sealed partial class MainActivity
         var pages = Math.Max(1, (items.Count + BrowserPageSize - 1) / BrowserPageSize);
         _open.BrowserPage = Math.Clamp(_open.BrowserPage, 0, pages - 1);
         BeginScreen("browser", Localizer.Translate("BrowseContainerButton"),
-            Localizer.Translate("BrowserPageLabel", _open.BrowserPage + 1, pages, _open.SelectedBrowserEntryPaths.Count));
+            Localizer.Translate("BrowserPageLabel", _open.BrowserPage + 1, pages));
         var number = _open.BrowserPage * BrowserPageSize;
         foreach (var item in items.Skip(number).Take(BrowserPageSize))
         {

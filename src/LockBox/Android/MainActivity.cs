@@ -887,19 +887,21 @@ public sealed partial class MainActivity : Activity
         public AndroidOperation Operation { get; set; } = new();
         public int LayerCount { get; set; }
         public string Confirmation { get; set; } = "";
+        public string DestructionConfirmation { get; set; } = "";
         public bool Scheduler { get; set; }
         public string TaskName { get; set; } = "";
         public ContainerScheduleFrequency Frequency { get; set; }
         public DateTimeOffset StartAt { get; set; }
 
         /// <summary>
-        /// Clears the operation secrets and the confirmation text. Task name, schedule and folders
+        /// Clears the operation secrets and the confirmation texts. Task name, schedule and folders
         /// are kept.
         /// </summary>
         public void ResetSecrets()
         {
             Operation.ClearSecrets();
             Confirmation = "";
+            DestructionConfirmation = "";
         }
     }
 

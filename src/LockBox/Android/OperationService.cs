@@ -24,7 +24,6 @@ internal sealed class OperationService : Service
         AppServices.Initialize(context);
         operation.Status = AndroidOperationStatus.Queued;
         operation.Progress = 0;
-        operation.Message = Localizer.Translate("AndroidOperationQueued");
         AppServices.Operations.Save(operation);
         Start(context);
         return operation.Id;
