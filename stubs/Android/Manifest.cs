@@ -5,8 +5,6 @@ public sealed class Manifest
 {
     public sealed class Permission
     {
-        public const string ForegroundService = "android.permission.FOREGROUND_SERVICE";
         public const string PostNotifications = "android.permission.POST_NOTIFICATIONS";
-        public const string ScheduleExactAlarm = "android.permission.SCHEDULE_EXACT_ALARM";
     }
 }

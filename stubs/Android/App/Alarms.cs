@@ -17,22 +17,19 @@ public enum PendingIntentFlags
 
 public class PendingIntent : Java.Lang.Object
 {
-    private PendingIntent(int requestCode, Intent intent, bool broadcast) => (RequestCode, Intent, IsBroadcast) = (requestCode, intent, broadcast);
+    private PendingIntent(int requestCode, Intent intent) => (RequestCode, Intent) = (requestCode, intent);
 
     public int RequestCode { get; }
     public Intent Intent { get; }
-    public bool IsBroadcast { get; }
 
-    public static PendingIntent? GetBroadcast(Context? context, int requestCode, Intent intent, PendingIntentFlags flags) => new(requestCode, intent, true);
-
-    public static PendingIntent? GetActivity(Context? context, int requestCode, Intent intent, PendingIntentFlags flags) => new(requestCode, intent, false);
+    public static PendingIntent? GetBroadcast(Context? context, int requestCode, Intent intent, PendingIntentFlags flags) => new(requestCode, intent);
 
     // Android tells pending intents apart by request code and the intent without its extras.
     internal bool SameAs(PendingIntent other)
-        => (IsBroadcast, RequestCode, Intent.ComponentType, Intent.Action) == (other.IsBroadcast, other.RequestCode, other.Intent.ComponentType, other.Intent.Action);
+        => (RequestCode, Intent.ComponentType, Intent.Action) == (other.RequestCode, other.Intent.ComponentType, other.Intent.Action);
 }
 
-public sealed record ScheduledAlarm(AlarmType Type, long TriggerAtMillis, PendingIntent Operation);
+public sealed record ScheduledAlarm(long TriggerAtMillis, PendingIntent Operation);
 
 public class AlarmManager : Java.Lang.Object
 {
@@ -50,7 +47,7 @@ public class AlarmManager : Java.Lang.Object
         lock (Scheduled)
         {
             Cancel(operation);
-            Scheduled.Add(new ScheduledAlarm(type, triggerAtMillis, operation));
+            Scheduled.Add(new ScheduledAlarm(triggerAtMillis, operation));
         }
     }
 
@@ -68,7 +65,7 @@ public class AlarmManager : Java.Lang.Object
             due = Scheduled.Where(alarm => alarm.TriggerAtMillis <= DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()).ToList();
             Scheduled.RemoveAll(due.Contains);
         }
-        foreach (var intent in due.Where(alarm => alarm.Operation.IsBroadcast).Select(alarm => alarm.Operation.Intent))
+        foreach (var intent in due.Select(alarm => alarm.Operation.Intent))
             ((BroadcastReceiver)Activator.CreateInstance(intent.ComponentType!, true)!).OnReceive(Application.Context, intent);
         return due.Count;
     }

@@ -15,7 +15,7 @@ public class AlertDialog : Java.Lang.Object
     internal string? Title { get; private set; }
     internal string? Message { get; private set; }
     internal bool Cancelable { get; private set; } = true;
-    internal View? View { get; private set; }
+    internal View? View { get; }
     internal List<(string Text, int Which, EventHandler<DialogClickEventArgs>? Handler)> Buttons { get; } = [];
 
     public bool IsShowing => Open.Contains(this);
@@ -44,10 +44,8 @@ public class AlertDialog : Java.Lang.Object
         public Builder? SetTitle(string? title) => Set(() => _dialog.Title = title);
         public Builder? SetMessage(string? message) => Set(() => _dialog.Message = message);
         public Builder? SetCancelable(bool cancelable) => Set(() => _dialog.Cancelable = cancelable);
-        public Builder? SetView(View? view) => Set(() => _dialog.View = view);
         public Builder? SetPositiveButton(string? text, EventHandler<DialogClickEventArgs>? handler) => Button(text, -1, handler);
         public Builder? SetNegativeButton(string? text, EventHandler<DialogClickEventArgs>? handler) => Button(text, -2, handler);
-        public Builder? SetNeutralButton(string? text, EventHandler<DialogClickEventArgs>? handler) => Button(text, -3, handler);
 
         public AlertDialog? Create() => _dialog;
 

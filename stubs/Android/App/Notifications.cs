@@ -20,19 +20,15 @@ public class NotificationChannel(string id, string? name, NotificationImportance
 
 public class NotificationManager : Java.Lang.Object
 {
-    public static ConcurrentDictionary<string, NotificationChannel> Channels { get; } = new();
-
     // What the status bar shows now, by notification id.
     public static ConcurrentDictionary<int, Notification> Posted { get; } = new();
 
-    public void CreateNotificationChannel(NotificationChannel channel) => Channels[channel.Id] = channel;
+    public void CreateNotificationChannel(NotificationChannel channel) { }
 
     public void Notify(int id, Notification? notification) => Posted[id] = notification!;
-
-    public void Cancel(int id) => Posted.TryRemove(id, out _);
 }
 
-// Keeps what the host prints; icon, ongoing, auto-cancel and the content intent change nothing here.
+// Keeps what the host prints; icon, ongoing and auto-cancel change nothing here.
 public class Notification : Java.Lang.Object
 {
     public string? ChannelId { get; private set; }
@@ -59,7 +55,6 @@ public class Notification : Java.Lang.Object
         public Builder SetOngoing(bool ongoing) => this;
         public Builder SetAutoCancel(bool autoCancel) => this;
         public Builder SetOnlyAlertOnce(bool onlyAlertOnce) => this;
-        public Builder SetContentIntent(PendingIntent? intent) => this;
 
         // A copy, so a builder reused for the next progress step leaves the posted one alone.
         public Notification Build() => (Notification)_draft.MemberwiseClone();

@@ -13,15 +13,12 @@ public enum StartCommandResult
 [Flags]
 public enum StartCommandFlags
 {
-    Redelivery = 1,
-    Retry = 2
 }
 
 [Flags]
 public enum StopForegroundFlags
 {
-    Remove = 1,
-    Detach = 2
+    Remove = 1
 }
 
 [AttributeUsage(AttributeTargets.Class)]
@@ -60,7 +57,4 @@ public abstract class Service : Context
         if (flags.HasFlag(StopForegroundFlags.Remove) && _foregroundId is { } id) NotificationManager.Posted.TryRemove(id, out _);
         _foregroundId = null;
     }
-
-    public void StopForeground(bool removeNotification)
-        => StopForeground(removeNotification ? StopForegroundFlags.Remove : StopForegroundFlags.Detach);
 }

@@ -11,14 +11,4 @@ public sealed class BroadcastReceiverAttribute : Attribute
 public abstract class BroadcastReceiver : Java.Lang.Object
 {
     public abstract void OnReceive(Context? context, Intent? intent);
-
-    // Nothing here ends the process after OnReceive, so the pending result has nothing to release.
-    public PendingResult GoAsync() => new();
-
-    public class PendingResult : Java.Lang.Object
-    {
-        public void Finish()
-        {
-        }
-    }
 }

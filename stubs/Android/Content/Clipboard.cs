@@ -9,11 +9,8 @@ public class ClipData : Java.Lang.Object
 
     public ClipData(string? label, string[] mimeTypes, Item item)
     {
-        Label = label;
         _items.Add(item);
     }
-
-    public string? Label { get; }
 
     public int ItemCount => _items.Count;
 

@@ -24,8 +24,6 @@ public class Intent : Java.Lang.Object
     public const string ExtraAllowMultiple = "android.intent.extra.ALLOW_MULTIPLE";
     public const string ExtraTitle = "android.intent.extra.TITLE";
 
-    private readonly Dictionary<string, object?> _extras = [];
-
     public Intent()
     {
     }
@@ -40,23 +38,15 @@ public class Intent : Java.Lang.Object
     public Uri? Data { get; set; }
     public ActivityFlags Flags { get; set; }
     public ClipData? ClipData { get; set; }
-    public string? Type { get; set; }
-    public List<string> Categories { get; } = [];
 
     public Intent AddFlags(ActivityFlags flags) => With(() => Flags |= flags);
-    public Intent SetType(string? type) => With(() => Type = type);
     public Intent SetData(Uri? data) => With(() => Data = data);
-    public Intent AddCategory(string category) => With(() => Categories.Add(category));
-    public Intent PutExtra(string name, string? value) => With(() => _extras[name] = value);
-    public Intent PutExtra(string name, bool value) => With(() => _extras[name] = value);
-    public Intent PutExtra(string name, int value) => With(() => _extras[name] = value);
-    public Intent PutExtra(string name, long value) => With(() => _extras[name] = value);
 
-    public string? GetStringExtra(string name) => _extras.GetValueOrDefault(name) as string;
-    public bool GetBooleanExtra(string name, bool defaultValue) => _extras.GetValueOrDefault(name) as bool? ?? defaultValue;
-    public long GetLongExtra(string name, long defaultValue) => _extras.GetValueOrDefault(name) as long? ?? defaultValue;
-
-    public override string ToString() => $"Intent {{ act={Action} dat={Data} typ={Type} cmp={ComponentType?.Name} }}";
+    // The type, categories and extras only steer the activity Android would start; nothing here reads them.
+    public Intent SetType(string? type) => this;
+    public Intent AddCategory(string category) => this;
+    public Intent PutExtra(string name, string? value) => this;
+    public Intent PutExtra(string name, bool value) => this;
 
     private Intent With(Action change)
     {

@@ -11,18 +11,12 @@ public enum FileCreationMode
 public interface ISharedPreferences
 {
     string? GetString(string key, string? defValue);
-    bool GetBoolean(string key, bool defValue);
-    long GetLong(string key, long defValue);
-    bool Contains(string key);
     ISharedPreferencesEditor? Edit();
 }
 
 public interface ISharedPreferencesEditor
 {
     ISharedPreferencesEditor? PutString(string key, string? value);
-    ISharedPreferencesEditor? PutBoolean(string key, bool value);
-    ISharedPreferencesEditor? PutLong(string key, long value);
-    ISharedPreferencesEditor? Remove(string key);
     void Apply();
     bool Commit();
 }
@@ -52,13 +46,8 @@ internal sealed class SharedPreferences : ISharedPreferences, ISharedPreferences
     }
 
     public string? GetString(string key, string? defValue) => Get(key) is { ValueKind: JsonValueKind.String } value ? value.GetString() : defValue;
-    public bool GetBoolean(string key, bool defValue) => Get(key) is { ValueKind: JsonValueKind.True or JsonValueKind.False } value ? value.GetBoolean() : defValue;
-    public long GetLong(string key, long defValue) => Get(key) is { ValueKind: JsonValueKind.Number } value ? value.GetInt64() : defValue;
-    public bool Contains(string key) => Get(key) is not null;
     public ISharedPreferencesEditor? Edit() => this;
     public ISharedPreferencesEditor? PutString(string key, string? value) => value is null ? Remove(key) : Put(key, value);
-    public ISharedPreferencesEditor? PutBoolean(string key, bool value) => Put(key, value);
-    public ISharedPreferencesEditor? PutLong(string key, long value) => Put(key, value);
 
     public ISharedPreferencesEditor? Remove(string key)
     {

@@ -10,7 +10,6 @@ public readonly record struct Color(byte A, byte R, byte G, byte B)
 
 public enum TypefaceStyle
 {
-    Normal = 0,
     Bold = 1
 }
 

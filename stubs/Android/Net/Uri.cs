@@ -7,8 +7,6 @@ public class Uri : Java.Lang.Object
 
     private Uri(string value) => _value = value;
 
-    public string? Scheme => _value.Contains(':') ? _value[.._value.IndexOf(':')] : null;
-
     public string? Authority
         => _value.Contains("://") ? _value[(_value.IndexOf("://") + 3)..].Split('/', '?', '#')[0] : null;
 

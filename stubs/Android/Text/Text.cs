@@ -19,8 +19,5 @@ public class InputFilterLengthFilter(int max) : Java.Lang.Object, IInputFilter
 
 public class TextChangedEventArgs : EventArgs
 {
-    public TextChangedEventArgs(IEnumerable<char>? text, int start, int before, int after) => Text = text;
-
-    // The text itself, so ToString() and string.Concat both give it, as a CharSequence's would.
-    public IEnumerable<char>? Text { get; }
+    public TextChangedEventArgs(IEnumerable<char>? text, int start, int before, int after) { }
 }

@@ -7,8 +7,7 @@ namespace Android.Views;
 
 public enum ViewStates
 {
-    Visible = 0,
-    Gone = 8
+    Visible = 0
 }
 
 [Flags]
@@ -90,7 +89,6 @@ public class ViewGroup(Context? context) : View(context)
     // Sizes matter only to drawing; the width is kept because the screens copy it.
     public class LayoutParams : Java.Lang.Object
     {
-        public const int MatchParent = -1;
         public const int WrapContent = -2;
 
         public LayoutParams(int width, int height) => Width = width;

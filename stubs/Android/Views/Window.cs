@@ -1,4 +1,4 @@
-// Stands in for the Android platform: the activity's window, whose flags are kept and whose colours are not drawn.
+// Stands in for the Android platform: the activity's window, whose flags and colours change nothing here.
 using Android.Graphics;
 
 namespace Android.Views;
@@ -17,9 +17,7 @@ public enum SoftInput
 
 public class Window : Java.Lang.Object
 {
-    internal WindowManagerFlags Flags { get; private set; }
-
-    public virtual void AddFlags(WindowManagerFlags flags) => Flags |= flags;
+    public virtual void AddFlags(WindowManagerFlags flags) { }
 
     public virtual void SetStatusBarColor(Color color) { }
 }

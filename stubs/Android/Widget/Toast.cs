@@ -5,8 +5,7 @@ namespace Android.Widget;
 
 public enum ToastLength
 {
-    Short = 0,
-    Long = 1
+    Short = 0
 }
 
 public class Toast : Java.Lang.Object

@@ -3,13 +3,11 @@ namespace Android.Content.PM;
 
 public enum Permission
 {
-    Denied = -1,
     Granted = 0
 }
 
 public enum LaunchMode
 {
-    Multiple = 0,
     SingleTop = 1
 }
 
