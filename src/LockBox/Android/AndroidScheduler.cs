@@ -15,7 +15,6 @@ namespace LockBox.Android;
 /// </summary>
 internal sealed class AndroidScheduler
 {
-    private const int KdfIterations = 200_000;
     private readonly Context _context;
     private readonly SecureJsonStore<SchedulerState> _store;
     private readonly object _sync = new();
@@ -279,7 +278,7 @@ internal sealed class AndroidScheduler
         // The templates hold every secret of the tasks, so they never leave without a password.
         if (string.IsNullOrEmpty(password))
             throw new InvalidOperationException(Localizer.Translate("SchedulerExchangePasswordRequired"));
-        return Rfc2898DeriveBytes.Pbkdf2(password, salt, KdfIterations, HashAlgorithmName.SHA256, 32);
+        return ContainerEngine.DeriveKey(password, salt, 32);
     }
 
     private sealed class SchedulerState

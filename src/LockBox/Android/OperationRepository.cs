@@ -209,7 +209,7 @@ internal sealed class OperationRepository
     /// Failures are ignored, so a folder that can't be deleted is retried at the next startup
     /// prune.
     /// </summary>
-    private static void TryDeleteDirectory(string path)
+    internal static void TryDeleteDirectory(string path)
     {
         try
         {

@@ -57,7 +57,7 @@ internal sealed class OperationService : Service
         foreach (var operation in AppServices.Operations.PendingRecovery())
         {
             storage.DeleteDocuments(operation.CreatedDocumentUris);
-            DeleteDirectory(CacheFolder(context, operation.Id));
+            OperationRepository.TryDeleteDirectory(CacheFolder(context, operation.Id));
             operation.ClearTerminalInputs();
             operation.RecoveryCleanupPending = false;
             AppServices.Operations.Save(operation);
@@ -170,7 +170,7 @@ internal sealed class OperationService : Service
         }
         // Plain-text copies go as soon as the job ends; metadata and browse keep what their
         // follow-up jobs read.
-        if (!keepCache) DeleteDirectory(cache);
+        if (!keepCache) OperationRepository.TryDeleteDirectory(cache);
         operation.FinishedAt = DateTimeOffset.Now;
         operation.ClearTerminalInputs();
         AppServices.Operations.Save(operation);
@@ -280,18 +280,6 @@ internal sealed class OperationService : Service
 
     private static string CacheFolder(Context context, Guid id)
         => Path.Combine(context.CacheDir!.AbsolutePath, "operations", id.ToString("N"));
-
-    private static void DeleteDirectory(string path)
-    {
-        try
-        {
-            if (Directory.Exists(path)) Directory.Delete(path, true);
-        }
-        catch
-        {
-            // The startup prune retries folders that could not be deleted now.
-        }
-    }
 
     private Notification BuildNotification(string text, int percent)
         => new Notification.Builder(this, NotificationChannels.Operations)
