@@ -7,7 +7,7 @@ namespace LockBox.Tests;
 /// <summary>Drives MainActivity through the host's commands, as a user at the device would.</summary>
 public class ScreenTests
 {
-    private readonly HostSession _host;
+    private HostSession _host;
     private string _screen;
 
     public ScreenTests()
@@ -37,8 +37,9 @@ public class ScreenTests
     {
         DeviceFixture.Folder(name + "-src", ("a.txt", "alpha"), ("sub/b.txt", "beta"));
         DeviceFixture.Folder(name + "-out");
-        Do(["tap CreateButton", "tap SourceFolderButton", "pick-folder " + name + "-src", "tap OutputFolderButton", "pick-folder " + name + "-out",
-            "type MasterPasswordTextBox master-1", "type MasterPasswordConfirmTextBox master-1", "type LayerKey1 key-1", .. extra, "tap CreateStartButton"]);
+        // The extra commands come before the folder picks, so what they set must outlive the redraws.
+        Do(["tap CreateButton", .. extra, "tap SourceFolderButton", "pick-folder " + name + "-src", "tap OutputFolderButton", "pick-folder " + name + "-out",
+            "type MasterPasswordTextBox master-1", "type MasterPasswordConfirmTextBox master-1", "type LayerKey1 key-1", "tap CreateStartButton"]);
         return WaitForJob();
     }
 
@@ -46,21 +47,29 @@ public class ScreenTests
     {
         Do([browse ? "tap BrowseButton" : "tap OpenButton", "tap ContainerFilesButton", "pick-files " + container, .. extra,
             "type OpenMasterPasswordTextBox master-1", "tap ReadMetadataButton"]);
-        WaitForJob();
-        return Do("tap MetadataNextButton", "type OpenLayerKey1 key-1", "tap OpenStartButton");
+        return WaitForJob();
     }
 
     [Fact]
     public void CreateThenOpenReproducesTheFolder()
     {
-        var created = CreateContainer("screen-open");
+        var created = CreateContainer("screen-open", "type PaddingTextBox 3", "select PaddingUnitPicker 1", "type SplitSizeTextBox 2",
+            "select SplitSizeUnitPicker 1", "check DeleteSourceCheckBox");
         Assert.Contains("OperationProgress 100/100", created);
         Assert.Contains("Completed", created);
-        Assert.True(File.Exists(DeviceFixture.StoragePath("screen-open-out/LockBox.lbx")));
+        var parts = Directory.GetFiles(DeviceFixture.StoragePath("screen-open-out")).Order().ToList();
+        Assert.Equal(["LockBox.lbx001", "LockBox.lbx002"], parts.Select(Path.GetFileName));
+        Assert.Equal(2048, new FileInfo(parts[0]).Length);
+        Assert.False(Directory.Exists(DeviceFixture.StoragePath("screen-open-src")));
 
+        // After a restart the open screen has forgotten the password and folder; the keys screen asks again.
         DeviceFixture.Folder("screen-open-result");
         Do("tap OperationBackButton");
-        ReadMetadata("screen-open-out/LockBox.lbx", false, "tap OpenOutputFolderButton", "pick-folder screen-open-result");
+        ReadMetadata("screen-open-out/LockBox.lbx002 screen-open-out/LockBox.lbx001", false, "tap OpenOutputFolderButton",
+            "pick-folder screen-open-result");
+        _host = new HostSession(HostDevice.DataDirectory, HostDevice.StorageDirectory);
+        Do("tap OperationsButton", "tap Operation1", "tap MetadataNextButton", "type OpenMasterPasswordTextBox master-1",
+            "tap OpenOutputFolderButton", "pick-folder screen-open-result", "type OpenLayerKey1 key-1", "tap OpenStartButton");
         Assert.Contains("Completed", WaitForJob());
         Assert.Equal("beta", File.ReadAllText(DeviceFixture.StoragePath("screen-open-result/sub/b.txt")));
     }
@@ -71,6 +80,7 @@ public class ScreenTests
         CreateContainer("screen-browse");
         Do("tap OperationBackButton");
         ReadMetadata("screen-browse-out/LockBox.lbx", true);
+        Do("tap MetadataNextButton", "type OpenLayerKey1 key-1", "tap OpenStartButton");
         WaitForJob();
         var entries = Do("tap BrowserContentButton");
         Assert.Contains("a.txt", entries);

@@ -33,14 +33,27 @@ public sealed partial class MainActivity
             _open = new OpenState();
             ShowOpenSetup(true);
         }));
-        _content.AddView(SecondaryButton(Localizer.Translate("SchedulerTitle"), "SchedulerButton", (_, _) => ShowScheduler()));
-        _content.AddView(SecondaryButton(Localizer.Translate("AndroidOperationsTitle"), "OperationsButton", (_, _) => ShowOperations()));
-        _content.AddView(SecondaryButton(Localizer.Translate("LicenseDialogTitle"), "LicenseButton", (_, _) => ShowLicense()));
-        _content.AddView(SecondaryButton(Localizer.Translate("AboutDialogTitle"), "AboutButton", (_, _) => ShowAbout()));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("SchedulerTitle"),
+            "SchedulerButton",
+            (_, _) => ShowScheduler()));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("AndroidOperationsTitle"),
+            "OperationsButton",
+            (_, _) => ShowOperations()));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("LicenseDialogTitle"),
+            "LicenseButton",
+            (_, _) => ShowLicense()));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("AboutDialogTitle"),
+            "AboutButton",
+            (_, _) => ShowAbout()));
         _content.AddView(Label(Localizer.Translate("LanguageLabel"), 15));
         var languages = Localizer.Languages;
         var language = Spinner(languages.Select(item => item.NativeName), "LanguagePicker");
-        language.SetSelection(Math.Max(0, languages.ToList().FindIndex(item => item.Code == Localizer.CurrentLanguageCode)));
+        language.SetSelection(
+            Math.Max(0, languages.ToList().FindIndex(item => item.Code == Localizer.CurrentLanguageCode)));
         // LanguageChanged redraws the screen, so the handler only records the choice.
         language.ItemSelected += (_, args) => Localizer.SetLanguage(languages[args.Position].Code);
         _content.AddView(language);
@@ -61,40 +74,88 @@ public sealed partial class MainActivity
         if (scheduler)
         {
             if (_create.StartAt == default) _create.StartAt = DateTimeOffset.Now.AddHours(1);
-            BoundInput(Localizer.Translate("SchedulerTaskNameLabel"), "TaskNameTextBox", false, 200, _create.TaskName, value => _create.TaskName = value);
-            var frequency = Spinner(Enum.GetNames<ContainerScheduleFrequency>().Select(name => Localizer.Translate("SchedulerFrequency" + name)), "FrequencyPicker");
+            BoundInput(
+                Localizer.Translate("SchedulerTaskNameLabel"),
+                "TaskNameTextBox",
+                false,
+                200,
+                _create.TaskName,
+                value => _create.TaskName = value);
+            var frequency = Spinner(
+                Enum.GetNames<ContainerScheduleFrequency>()
+                    .Select(name => Localizer.Translate("SchedulerFrequency" + name)),
+                "FrequencyPicker");
             frequency.SetSelection((int)_create.Frequency);
             frequency.ItemSelected += (_, args) => _create.Frequency = (ContainerScheduleFrequency)args.Position;
             _content!.AddView(frequency);
-            BoundInput(Localizer.Translate("SchedulerStartLabel", StartAtFormat), "StartAtTextBox", false, 16,
-                _create.StartAt.ToString(StartAtFormat, CultureInfo.InvariantCulture), value =>
+            BoundInput(
+                Localizer.Translate("SchedulerStartLabel", StartAtFormat),
+                "StartAtTextBox",
+                false,
+                16,
+                _create.StartAt.ToString(StartAtFormat, CultureInfo.InvariantCulture),
+                value =>
                 {
-                    if (DateTimeOffset.TryParseExact(value, StartAtFormat, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var start))
+                    if (DateTimeOffset.TryParseExact(
+                        value,
+                        StartAtFormat,
+                        CultureInfo.InvariantCulture,
+                        DateTimeStyles.AssumeLocal,
+                        out var start))
                         _create.StartAt = start;
                 });
         }
         AddFolderRow("SourceFolderLabel", operation.SourceTreeUri, "SourceFolderButton", PickerTarget.SourceTree);
         AddFolderRow("OutputFolderLabel", operation.OutputTreeUri, "OutputFolderButton", PickerTarget.OutputTree);
-        BoundInput(Localizer.Translate("MasterPasswordLabel"), "MasterPasswordTextBox", true, 512, operation.MasterPassword, value => operation.MasterPassword = value);
-        BoundInput(Localizer.Translate("ConfirmPasswordLabel"), "MasterPasswordConfirmTextBox", true, 512, _create.Confirmation, value => _create.Confirmation = value);
-        BoundInput(Localizer.Translate("ContainerDestructionPasswordLabel"), "DestructionPasswordTextBox", true, 512, operation.DestructionPassword ?? "", value => operation.DestructionPassword = value);
-        BoundInput(Localizer.Translate("ConfirmPasswordLabel"), "DestructionPasswordConfirmTextBox", true, 512, _create.DestructionConfirmation, value => _create.DestructionConfirmation = value);
+        BoundInput(
+            Localizer.Translate("MasterPasswordLabel"),
+            "MasterPasswordTextBox",
+            true,
+            512,
+            operation.MasterPassword,
+            value => operation.MasterPassword = value);
+        BoundInput(
+            Localizer.Translate("ConfirmPasswordLabel"),
+            "MasterPasswordConfirmTextBox",
+            true,
+            512,
+            _create.Confirmation,
+            value => _create.Confirmation = value);
+        BoundInput(
+            Localizer.Translate("ContainerDestructionPasswordLabel"),
+            "DestructionPasswordTextBox",
+            true,
+            512,
+            operation.DestructionPassword ?? "",
+            value => operation.DestructionPassword = value);
+        BoundInput(
+            Localizer.Translate("ConfirmPasswordLabel"),
+            "DestructionPasswordConfirmTextBox",
+            true,
+            512,
+            _create.DestructionConfirmation,
+            value => _create.DestructionConfirmation = value);
 
         var maximum = ContainerEngine.MaxLayers(AndroidLicenseManager.Current.Edition);
         var layerCount = Input(Localizer.Translate("LayerCountLabel"), "LayerCountTextBox", false, 3);
         layerCount.Text = _create.LayerCount.ToString(CultureInfo.InvariantCulture);
         AddEditionHelp(layerCount, "LayerCountHelpButton", "LayerCountEditionHelp");
-        _content!.AddView(SecondaryButton(Localizer.Translate("ApplyLayerCountButton"), "LayerCountApplyButton", (_, _) =>
-        {
-            try
+        _content!.AddView(SecondaryButton(
+            Localizer.Translate("ApplyLayerCountButton"),
+            "LayerCountApplyButton",
+            (_, _) =>
             {
-                _create.LayerCount = ParseLayerCount(layerCount.Text ?? "", maximum);
-                ShowCreateSetup(scheduler);
-            }
-            catch (Exception exception) { Message(exception.Message); }
-        }));
-        while (operation.Layers.Count < _create.LayerCount) operation.Layers.Add(new AndroidLayer { Index = operation.Layers.Count + 1 });
-        if (operation.Layers.Count > _create.LayerCount) operation.Layers.RemoveRange(_create.LayerCount, operation.Layers.Count - _create.LayerCount);
+                try
+                {
+                    _create.LayerCount = ParseLayerCount(layerCount.Text ?? "", maximum);
+                    ShowCreateSetup(scheduler);
+                }
+                catch (Exception exception) { Message(exception.Message); }
+            }));
+        while (operation.Layers.Count < _create.LayerCount)
+            operation.Layers.Add(new AndroidLayer { Index = operation.Layers.Count + 1 });
+        if (operation.Layers.Count > _create.LayerCount)
+            operation.Layers.RemoveRange(_create.LayerCount, operation.Layers.Count - _create.LayerCount);
         foreach (var layer in operation.Layers)
         {
             _content.AddView(Label(Localizer.Translate("LayerLabel", layer.Index), 15));
@@ -102,48 +163,72 @@ public sealed partial class MainActivity
             algorithm.SetSelection(Math.Max(0, Array.IndexOf(Algorithms, layer.AlgorithmId)));
             algorithm.ItemSelected += (_, args) => layer.AlgorithmId = Algorithms[args.Position];
             _content.AddView(algorithm);
-            BoundInput(Localizer.Translate("LayerKeyLabel", layer.Index), "LayerKey" + layer.Index, true, 512, layer.Key, value => layer.Key = value);
+            BoundInput(
+                Localizer.Translate("LayerKeyLabel", layer.Index),
+                "LayerKey" + layer.Index,
+                true,
+                512,
+                layer.Key,
+                value => layer.Key = value);
         }
 
-        var compression = Check(Localizer.Translate("CompressionLabel"), "CompressionCheckBox", operation.CompressionEnabled);
+        var compression = Check(
+            Localizer.Translate("CompressionLabel"),
+            "CompressionCheckBox",
+            operation.CompressionEnabled);
         compression.CheckedChange += (_, args) => operation.CompressionEnabled = args.IsChecked;
         _content.AddView(compression);
-        var (padding, paddingUnit) = SizeRow("PaddingLabel", "Padding", operation.PaddingBytes);
-        var (split, splitUnit) = SizeRow("SplitSizeLabel", "SplitSize", operation.SplitPartSizeBytes);
-        BoundInput(Localizer.Translate("OutputNameLabel"), "OutputNameTextBox", false, 160, operation.OutputName, value => operation.OutputName = value);
-        var deleteSource = Check(Localizer.Translate("DeleteSourceLabel"), "DeleteSourceCheckBox", operation.DeleteSourceAfterSuccess);
+        SizeRow("PaddingLabel", "Padding", _create.Padding);
+        SizeRow("SplitSizeLabel", "SplitSize", _create.SplitSize);
+        BoundInput(
+            Localizer.Translate("OutputNameLabel"),
+            "OutputNameTextBox",
+            false,
+            160,
+            operation.OutputName,
+            value => operation.OutputName = value);
+        var deleteSource = Check(
+            Localizer.Translate("DeleteSourceLabel"),
+            "DeleteSourceCheckBox",
+            operation.DeleteSourceAfterSuccess);
         deleteSource.CheckedChange += (_, args) => operation.DeleteSourceAfterSuccess = args.IsChecked;
         _content.AddView(deleteSource);
 
-        _content.AddView(PrimaryButton(Localizer.Translate(scheduler ? "SchedulerSaveTaskButton" : "CreateContainerButton"), "CreateStartButton", (_, _) =>
-        {
-            try
+        _content.AddView(PrimaryButton(
+            Localizer.Translate(scheduler ? "SchedulerSaveTaskButton" : "CreateContainerButton"),
+            "CreateStartButton",
+            (_, _) =>
             {
-                _create.LayerCount = ParseLayerCount(layerCount.Text ?? "", maximum);
-                operation.PaddingBytes = ParseSize(padding.Text ?? "", paddingUnit.SelectedItemPosition);
-                operation.SplitPartSizeBytes = ParseSize(split.Text ?? "", splitUnit.SelectedItemPosition);
-                ValidateCreateSetup(_create.DestructionConfirmation);
-                if (operation.Layers.Count != _create.LayerCount)
-                    throw new InvalidOperationException(Localizer.Translate("ErrorApplyLayerCount"));
-                foreach (var layer in operation.Layers)
-                    ValidateSecret(layer.Key, Localizer.Translate("ErrorEnterLayerKey", layer.Index), Localizer.Translate("LayerKeyLabel", layer.Index));
-                if (string.IsNullOrWhiteSpace(operation.OutputName))
-                    throw new InvalidOperationException(Localizer.Translate("ErrorEnterOutputName"));
-                operation.LicenseEdition = AndroidLicenseManager.Current.Edition;
-                if (scheduler)
+                try
                 {
-                    CreateScheduledTask();
-                    return;
+                    _create.LayerCount = ParseLayerCount(layerCount.Text ?? "", maximum);
+                    operation.PaddingBytes = ParseSize(_create.Padding.Text, _create.Padding.Unit);
+                    operation.SplitPartSizeBytes = ParseSize(_create.SplitSize.Text, _create.SplitSize.Unit);
+                    ValidateCreateSetup(_create.DestructionConfirmation);
+                    if (operation.Layers.Count != _create.LayerCount)
+                        throw new InvalidOperationException(Localizer.Translate("ErrorApplyLayerCount"));
+                    foreach (var layer in operation.Layers)
+                        ValidateSecret(
+                            layer.Key,
+                            Localizer.Translate("ErrorEnterLayerKey", layer.Index),
+                            Localizer.Translate("LayerKeyLabel", layer.Index));
+                    if (string.IsNullOrWhiteSpace(operation.OutputName))
+                        throw new InvalidOperationException(Localizer.Translate("ErrorEnterOutputName"));
+                    operation.LicenseEdition = AndroidLicenseManager.Current.Edition;
+                    if (scheduler)
+                    {
+                        CreateScheduledTask();
+                        return;
+                    }
+                    var job = CloneOperation(operation);
+                    job.Id = Guid.NewGuid();
+                    job.Kind = AndroidOperationKind.Create;
+                    var id = OperationService.Enqueue(this, job);
+                    _create.ResetSecrets();
+                    ShowOperation(id);
                 }
-                var job = CloneOperation(operation);
-                job.Id = Guid.NewGuid();
-                job.Kind = AndroidOperationKind.Create;
-                var id = OperationService.Enqueue(this, job);
-                _create.ResetSecrets();
-                ShowOperation(id);
-            }
-            catch (Exception exception) { Message(exception.Message); }
-        }));
+                catch (Exception exception) { Message(exception.Message); }
+            }));
         _content.AddView(SecondaryButton(Localizer.Translate("BackButton"), "CreateBackButton", (_, _) =>
         {
             if (scheduler) ShowScheduler(); else ShowWelcome();
@@ -154,19 +239,35 @@ public sealed partial class MainActivity
     {
         _content!.AddView(Label(Localizer.Translate(labelKey) + ": " +
             (string.IsNullOrWhiteSpace(uri) ? Localizer.Translate("NotChosenLabel") : DisplayUri(uri)), 15));
-        _content.AddView(SecondaryButton(Localizer.Translate("ChooseFolderButton"), automationId, (_, _) => PickTree(target)));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("ChooseFolderButton"),
+            automationId,
+            (_, _) => PickTree(target)));
     }
 
-    private (EditText Value, Spinner Unit) SizeRow(string labelKey, string automationId, long bytes)
+    private void SizeRow(string labelKey, string automationId, SizeSetting size)
     {
-        var value = BoundInput(Localizer.Translate(labelKey), automationId + "TextBox", false, 20, bytes.ToString(CultureInfo.InvariantCulture), _ => { });
+        BoundInput(
+            Localizer.Translate(labelKey),
+            automationId + "TextBox",
+            false,
+            20,
+            size.Text,
+            value => size.Text = value);
         var unit = Spinner(SizeUnits, automationId + "UnitPicker");
+        unit.SetSelection(size.Unit);
+        unit.ItemSelected += (_, args) => size.Unit = args.Position;
         _content!.AddView(unit);
-        return (value, unit);
     }
 
     // Adds an input whose every change is written back at once, so redraws keep what was typed.
-    private EditText BoundInput(string label, string automationId, bool password, int maxLength, string value, Action<string> changed)
+    private EditText BoundInput(
+        string label,
+        string automationId,
+        bool password,
+        int maxLength,
+        string value,
+        Action<string> changed)
     {
         var input = Input(label, automationId, password, maxLength);
         input.Text = value;
@@ -193,47 +294,87 @@ public sealed partial class MainActivity
         _content!.AddView(Label(Localizer.Translate("ContainerFilesLabel") + ": " + (_open.ContainerUris.Count == 0
             ? Localizer.Translate("NotChosenLabel")
             : string.Join(", ", _open.ContainerUris.Select(DisplayUri))), 15));
-        _content.AddView(SecondaryButton(Localizer.Translate("ChooseContainerButton"), "ContainerFilesButton", (_, _) => PickContainers()));
-        if (!browse) AddFolderRow("OutputFolderLabel", _open.OutputTreeUri, "OpenOutputFolderButton", PickerTarget.OpenOutputTree);
-        BoundInput(Localizer.Translate("MasterPasswordLabel"), "OpenMasterPasswordTextBox", true, 512, _open.MasterPassword, value => _open.MasterPassword = value);
-        _content.AddView(PrimaryButton(Localizer.Translate("ReadMetadataButton"), "ReadMetadataButton", (_, _) => StartReadMetadata()));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("ChooseContainerButton"),
+            "ContainerFilesButton",
+            (_, _) => PickContainers()));
+        AddOpenInputs();
+        _content.AddView(PrimaryButton(
+            Localizer.Translate("ReadMetadataButton"),
+            "ReadMetadataButton",
+            (_, _) => StartReadMetadata()));
         _content.AddView(SecondaryButton(Localizer.Translate("BackButton"), "OpenBackButton", (_, _) => ShowWelcome()));
+    }
+
+    // The keys screen asks for these again: reached from the jobs list after a restart or another
+    // read, the open screen's memory no longer holds them.
+    private void AddOpenInputs()
+    {
+        if (!_open.Browse)
+            AddFolderRow(
+                "OutputFolderLabel",
+                _open.OutputTreeUri,
+                "OpenOutputFolderButton",
+                PickerTarget.OpenOutputTree);
+        BoundInput(
+            Localizer.Translate("MasterPasswordLabel"),
+            "OpenMasterPasswordTextBox",
+            true,
+            512,
+            _open.MasterPassword,
+            value => _open.MasterPassword = value);
     }
 
     // The metadata job found the layers; one key is asked per layer, then the open or browse job
     // works on the metadata job's copy of the container.
     private void ShowOpenKeys(AndroidOperation metadataOperation)
     {
-        var metadata = JsonSerializer.Deserialize<ContainerMetadata>(File.ReadAllText(metadataOperation.MetadataPath!))!;
+        var metadata = JsonSerializer.Deserialize<ContainerMetadata>(
+            File.ReadAllText(metadataOperation.MetadataPath!))!;
         if (_open.Layers.Count != metadata.Layers.Count)
-            _open.Layers = metadata.Layers.Select(layer => new AndroidLayer { Index = layer.Index, AlgorithmId = layer.AlgorithmId }).ToList();
+            _open.Layers = metadata.Layers
+                .Select(layer => new AndroidLayer { Index = layer.Index, AlgorithmId = layer.AlgorithmId })
+                .ToList();
         BeginScreen("keys", Localizer.Translate("LayerKeysTitle"));
+        AddOpenInputs();
         foreach (var layer in _open.Layers.OrderBy(layer => layer.Index))
         {
             _content!.AddView(Label(Localizer.Translate("LayerLabel", layer.Index) + ": " + layer.AlgorithmId, 15));
-            BoundInput(Localizer.Translate("LayerKeyLabel", layer.Index), "OpenLayerKey" + layer.Index, true, 512, layer.Key, value => layer.Key = value);
+            BoundInput(
+                Localizer.Translate("LayerKeyLabel", layer.Index),
+                "OpenLayerKey" + layer.Index,
+                true,
+                512,
+                layer.Key,
+                value => layer.Key = value);
         }
-        _content!.AddView(PrimaryButton(Localizer.Translate(_open.Browse ? "BrowseContainerButton" : "OpenContainerButton"), "OpenStartButton", (_, _) =>
-        {
-            try
+        _content!.AddView(PrimaryButton(
+            Localizer.Translate(_open.Browse ? "BrowseContainerButton" : "OpenContainerButton"),
+            "OpenStartButton",
+            (_, _) =>
             {
-                foreach (var layer in _open.Layers)
-                    ValidateSecret(layer.Key, Localizer.Translate("ErrorEnterLayerKey", layer.Index), Localizer.Translate("LayerKeyLabel", layer.Index));
-                var id = OperationService.Enqueue(this, new AndroidOperation
+                try
                 {
-                    Kind = _open.Browse ? AndroidOperationKind.Browse : AndroidOperationKind.Open,
-                    ParentOperationId = metadataOperation.Id,
-                    MasterPassword = _open.MasterPassword,
-                    Layers = _open.Layers.Select(layer => layer.Copy()).ToList(),
-                    OutputTreeUri = _open.OutputTreeUri,
-                    LicenseEdition = AndroidLicenseManager.Current.Edition
-                });
-                _open.SelectedBrowserEntryPaths.Clear();
-                _open.BrowserPage = 0;
-                ShowOperation(id);
-            }
-            catch (Exception exception) { Message(exception.Message); }
-        }));
+                    foreach (var layer in _open.Layers)
+                        ValidateSecret(
+                            layer.Key,
+                            Localizer.Translate("ErrorEnterLayerKey", layer.Index),
+                            Localizer.Translate("LayerKeyLabel", layer.Index));
+                    var id = OperationService.Enqueue(this, new AndroidOperation
+                    {
+                        Kind = _open.Browse ? AndroidOperationKind.Browse : AndroidOperationKind.Open,
+                        ParentOperationId = metadataOperation.Id,
+                        MasterPassword = _open.MasterPassword,
+                        Layers = _open.Layers.Select(layer => layer.Copy()).ToList(),
+                        OutputTreeUri = _open.OutputTreeUri,
+                        LicenseEdition = AndroidLicenseManager.Current.Edition
+                    });
+                    _open.SelectedBrowserEntryPaths.Clear();
+                    _open.BrowserPage = 0;
+                    ShowOperation(id);
+                }
+                catch (Exception exception) { Message(exception.Message); }
+            }));
         _content.AddView(SecondaryButton(Localizer.Translate("BackButton"), "KeysBackButton", (_, _) => ShowWelcome()));
     }
 
@@ -241,7 +382,8 @@ public sealed partial class MainActivity
     {
         if (_open.PendingBrowserOperation?.Id != browseOperation.Id || _open.BrowserResult is null)
         {
-            _open.BrowserResult = JsonSerializer.Deserialize<AndroidBrowseResult>(File.ReadAllText(browseOperation.BrowserSessionPath!))!;
+            _open.BrowserResult = JsonSerializer.Deserialize<AndroidBrowseResult>(
+                File.ReadAllText(browseOperation.BrowserSessionPath!))!;
             _open.PendingBrowserOperation = browseOperation;
         }
         var items = _open.BrowserResult.Items;
@@ -252,7 +394,9 @@ public sealed partial class MainActivity
         var number = _open.BrowserPage * BrowserPageSize;
         foreach (var item in items.Skip(number).Take(BrowserPageSize))
         {
-            var text = item.IsDirectory ? item.Path + "/" : item.Path + " (" + item.Size.ToString(CultureInfo.CurrentCulture) + " B)";
+            var text = item.IsDirectory
+                ? item.Path + "/"
+                : item.Path + " (" + item.Size.ToString(CultureInfo.CurrentCulture) + " B)";
             var check = Check(text, "Entry" + ++number, _open.SelectedBrowserEntryPaths.Contains(item.Path));
             check.CheckedChange += (_, args) =>
             {
@@ -262,21 +406,31 @@ public sealed partial class MainActivity
             _content!.AddView(check);
         }
         if (_open.BrowserPage > 0)
-            _content!.AddView(SecondaryButton(Localizer.Translate("PreviousPageButton"), "BrowserPreviousButton", (_, _) =>
-            {
-                _open.BrowserPage--;
-                ShowBrowserResult(browseOperation);
-            }));
+            _content!.AddView(SecondaryButton(
+                Localizer.Translate("PreviousPageButton"),
+                "BrowserPreviousButton",
+                (_, _) =>
+                {
+                    _open.BrowserPage--;
+                    ShowBrowserResult(browseOperation);
+                }));
         if (_open.BrowserPage < pages - 1)
             _content!.AddView(SecondaryButton(Localizer.Translate("NextButton"), "BrowserNextButton", (_, _) =>
             {
                 _open.BrowserPage++;
                 ShowBrowserResult(browseOperation);
             }));
-        AddFolderRow("OutputFolderLabel", _open.OutputTreeUri, "BrowserOutputFolderButton", PickerTarget.BrowserOutputTree);
+        AddFolderRow(
+            "OutputFolderLabel",
+            _open.OutputTreeUri,
+            "BrowserOutputFolderButton",
+            PickerTarget.BrowserOutputTree);
         _content!.AddView(PrimaryButton(Localizer.Translate("BrowseExtractSelectedButton"), "BrowserExtractButton",
             (_, _) => StartBrowserExtraction(browseOperation, _open.SelectedBrowserEntryPaths.ToList())));
-        _content.AddView(SecondaryButton(Localizer.Translate("BackButton"), "BrowserBackButton", (_, _) => ShowWelcome()));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("BackButton"),
+            "BrowserBackButton",
+            (_, _) => ShowWelcome()));
     }
 
     private void ShowOperations()
@@ -292,14 +446,20 @@ public sealed partial class MainActivity
                 "Operation" + number,
                 (_, _) => ShowOperation(operation.Id)));
             if (operation.Status is AndroidOperationStatus.Queued or AndroidOperationStatus.Running)
-                _content.AddView(SecondaryButton(Localizer.Translate("CancelButton"), "OperationCancel" + number, (_, _) =>
-                {
-                    OperationService.Cancel(this, operation.Id);
-                    ShowOperations();
-                }));
+                _content.AddView(SecondaryButton(
+                    Localizer.Translate("CancelButton"),
+                    "OperationCancel" + number,
+                    (_, _) =>
+                    {
+                        OperationService.Cancel(this, operation.Id);
+                        ShowOperations();
+                    }));
         }
         if (number == 0) _content!.AddView(Label(Localizer.Translate("NoOperationsLabel"), 15));
-        _content!.AddView(SecondaryButton(Localizer.Translate("BackButton"), "OperationsBackButton", (_, _) => ShowWelcome()));
+        _content!.AddView(SecondaryButton(
+            Localizer.Translate("BackButton"),
+            "OperationsBackButton",
+            (_, _) => ShowWelcome()));
     }
 
     private void ShowScheduler()
@@ -307,11 +467,14 @@ public sealed partial class MainActivity
         BeginScreen("scheduler", Localizer.Translate("SchedulerTitle"));
         if (!AppServices.Scheduler.CanUseExactAlarms())
             _content!.AddView(Label(Localizer.Translate("AndroidExactAlarmWarning"), 14));
-        _content!.AddView(PrimaryButton(Localizer.Translate("SchedulerNewTaskButton"), "SchedulerNewTaskButton", (_, _) =>
-        {
-            _create = new CreateState { LayerCount = 1, Scheduler = true };
-            ShowCreateSetup(true);
-        }));
+        _content!.AddView(PrimaryButton(
+            Localizer.Translate("SchedulerNewTaskButton"),
+            "SchedulerNewTaskButton",
+            (_, _) =>
+            {
+                _create = new CreateState { LayerCount = 1, Scheduler = true };
+                ShowCreateSetup(true);
+            }));
         var number = 0;
         foreach (var task in AppServices.Scheduler.Tasks())
         {
@@ -324,17 +487,30 @@ public sealed partial class MainActivity
                 Localizer.Translate("SchedulerLastFailureLabel", FormatTime(task.LastFailureAt), task.LastError ?? ""),
                 Localizer.Translate("SchedulerSkippedRunsLabel", task.SkippedRuns)
             }), 15));
-            _content.AddView(SecondaryButton(Localizer.Translate("SchedulerRemoveTaskButton"), "SchedulerRemoveTask" + number, (_, _) => ConfirmRemoveTask(task)));
+            _content.AddView(SecondaryButton(
+                Localizer.Translate("SchedulerRemoveTaskButton"),
+                "SchedulerRemoveTask" + number,
+                (_, _) => ConfirmRemoveTask(task)));
         }
         if (number == 0) _content.AddView(Label(Localizer.Translate("NoSchedulerTasksLabel"), 15));
         BoundInput(Localizer.Translate("SchedulerExchangePasswordLabel"), "SchedulerExchangePasswordTextBox", true, 512,
             _schedulerExchangePassword, value => _schedulerExchangePassword = value);
-        _content.AddView(SecondaryButton(Localizer.Translate("SchedulerExportButton"), "SchedulerExportButton", (_, _) =>
-            PickExchangeFile(new Intent(Intent.ActionCreateDocument).SetType("application/json")
-                .PutExtra(Intent.ExtraTitle, "lockbox-tasks.json"), PickExportRequest)));
-        _content.AddView(SecondaryButton(Localizer.Translate("SchedulerImportButton"), "SchedulerImportButton", (_, _) =>
-            PickExchangeFile(new Intent(Intent.ActionOpenDocument).SetType("*/*"), PickImportRequest)));
-        _content.AddView(SecondaryButton(Localizer.Translate("BackButton"), "SchedulerBackButton", (_, _) => ShowWelcome()));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("SchedulerExportButton"),
+            "SchedulerExportButton",
+            (_, _) => PickExchangeFile(
+                new Intent(Intent.ActionCreateDocument)
+                    .SetType("application/json")
+                    .PutExtra(Intent.ExtraTitle, "lockbox-tasks.json"),
+                PickExportRequest)));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("SchedulerImportButton"),
+            "SchedulerImportButton",
+            (_, _) => PickExchangeFile(new Intent(Intent.ActionOpenDocument).SetType("*/*"), PickImportRequest)));
+        _content.AddView(SecondaryButton(
+            Localizer.Translate("BackButton"),
+            "SchedulerBackButton",
+            (_, _) => ShowWelcome()));
     }
 
     private static string FormatTime(DateTimeOffset? value)
@@ -346,7 +522,10 @@ public sealed partial class MainActivity
     {
         try
         {
-            ValidateSecret(_schedulerExchangePassword, Localizer.Translate("ErrorEnterExchangePassword"), Localizer.Translate("SchedulerExchangePasswordLabel"));
+            ValidateSecret(
+                _schedulerExchangePassword,
+                Localizer.Translate("ErrorEnterExchangePassword"),
+                Localizer.Translate("SchedulerExchangePasswordLabel"));
             StartActivityForResult(intent.AddCategory(Intent.CategoryOpenable), requestCode);
         }
         catch (Exception exception) { Message(exception.Message); }
@@ -356,7 +535,8 @@ public sealed partial class MainActivity
     {
         try
         {
-            using var input = ContentResolver!.OpenInputStream(uri) ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric"));
+            using var input = ContentResolver!.OpenInputStream(uri)
+                ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric"));
             var count = AppServices.Scheduler.ImportTasks(input, _schedulerExchangePassword, MaxSchedulerExchangeBytes);
             ShowSchedulerMessage(Localizer.Translate("SchedulerImportedMessage", count), ShowScheduler);
         }
@@ -368,7 +548,8 @@ public sealed partial class MainActivity
     {
         try
         {
-            using (var output = ContentResolver!.OpenOutputStream(uri, "rwt") ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric")))
+            using (var output = ContentResolver!.OpenOutputStream(uri, "rwt")
+                ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric")))
                 AppServices.Scheduler.ExportTasks(output, _schedulerExchangePassword);
             ShowSchedulerMessage(Localizer.Translate("SchedulerExportedMessage"), ShowScheduler);
         }
@@ -389,5 +570,12 @@ public sealed partial class MainActivity
             PendingBrowserEntryPaths.Clear();
             SelectedBrowserEntryPaths.Clear();
         }
+    }
+
+    /// <summary>A size as typed on the create screen: the number and the index of its unit.</summary>
+    private sealed class SizeSetting
+    {
+        public string Text { get; set; } = "0";
+        public int Unit { get; set; }
     }
 }

@@ -581,7 +581,9 @@ public sealed partial class MainActivity : Activity
                 break;
             case PickerTarget.OpenOutputTree:
                 _open.OutputTreeUri = uri;
-                ShowOpenSetup(_open.Browse);
+                // The keys screen belongs to the metadata job last shown.
+                if (_screen == "keys") ShowOpenKeys(AppServices.Operations.Find(_currentOperationId!.Value)!);
+                else ShowOpenSetup(_open.Browse);
                 break;
             case PickerTarget.BrowserOutputTree:
                 _open.OutputTreeUri = uri;
@@ -888,6 +890,8 @@ public sealed partial class MainActivity : Activity
         public int LayerCount { get; set; }
         public string Confirmation { get; set; } = "";
         public string DestructionConfirmation { get; set; } = "";
+        public SizeSetting Padding { get; } = new();
+        public SizeSetting SplitSize { get; } = new();
         public bool Scheduler { get; set; }
         public string TaskName { get; set; } = "";
         public ContainerScheduleFrequency Frequency { get; set; }
