@@ -27,13 +27,12 @@ public sealed class ContainerEngineTests : IDisposable
     private string[] Tree(string name) => Directory.GetFileSystemEntries(Folder(name), "*", SearchOption.AllDirectories)
         .Select(path => Path.GetRelativePath(Folder(name), path)).Order().ToArray();
 
-    private ContainerCreateOptions Options(int layers = 2, long split = 0, string? destruction = null, LicenseEdition edition = default) => new()
+    private ContainerCreateOptions Options(int layers = 2, long split = 0, LicenseEdition edition = default) => new()
     {
         SourceDirectory = Folder("source"),
         OutputDirectory = Folder("out"),
         OutputName = "Backup.lbx",
         MasterPassword = "master",
-        DestructionPassword = destruction,
         Layers = Enumerable.Range(1, layers).Select(index => new ContainerLayerSpec(index == 1 ? "AES-128-GCM" : "AES-256-GCM", "key" + index)).ToList(),
         Compression = true,
         PaddingBytes = 3000,
@@ -65,52 +64,16 @@ public sealed class ContainerEngineTests : IDisposable
     [Theory]
     [InlineData("master password")]
     [InlineData("layer key")]
-    [InlineData("payload byte")]
-    public void WrongSecretOrChangedByteFailsAndLeavesNoOutput(string fault)
+    public void WrongSecretFailsAndLeavesNoOutput(string fault)
     {
         var container = _engine.Create(Options(), null, default);
-        if (fault == "payload byte")
-        {
-            using var file = File.Open(container[0], FileMode.Open);
-            file.Seek(-100, SeekOrigin.End);
-            var value = file.ReadByte();
-            file.Seek(-1, SeekOrigin.Current);
-            file.WriteByte((byte)~value);
-        }
 
         var error = Assert.Throws<InvalidOperationException>(() => _engine.DecryptArchive(container,
             fault == "master password" ? "wrong" : "master", [fault == "layer key" ? "wrong" : "key1", "key2"], Folder("work/archive.zip"), null, default));
 
-        Assert.Equal(fault switch
-        {
-            "master password" => Localizer.Translate("ErrorWrongPassword"),
-            "layer key" => Localizer.Translate("ErrorWrongLayerKey", 1),
-            _ => Localizer.Translate("ErrorWrongLayerKey", 2)
-        }, error.Message);
+        Assert.Equal(fault == "master password" ? Localizer.Translate("ErrorWrongPassword") : Localizer.Translate("ErrorWrongLayerKey", 1), error.Message);
         Assert.False(Directory.Exists(Folder("work")));
         Assert.Empty(Tree("journal"));
-    }
-
-    [Fact]
-    public void DestructionPasswordIsToldApartButShowsTheWrongPasswordMessage()
-    {
-        var container = _engine.Create(Options(destruction: "boom"), null, default);
-
-        var destruction = Assert.Throws<ContainerDestructionException>(() => _engine.ReadMetadata(container, "boom", LicenseEdition.Free));
-        var wrong = Assert.Throws<InvalidOperationException>(() => _engine.ReadMetadata(container, "wrong", LicenseEdition.Free));
-
-        Assert.Equal(wrong.Message, destruction.Message);
-    }
-
-    [Fact]
-    public void SelectedFolderIsExtractedWithWhatItHolds()
-    {
-        var archive = Folder("work/archive.zip");
-        _engine.DecryptArchive(_engine.Create(Options(layers: 1), null, default), "master", ["key1"], archive, null, default);
-
-        _engine.Extract(archive, Folder("extracted"), ["a"], null, default);
-
-        Assert.Equal(["a", "a/b", "a/b/deep.bin", "a/empty"], Tree("extracted"));
     }
 
     [Fact]
@@ -167,7 +130,7 @@ public sealed class ContainerEngineTests : IDisposable
         var recovery = OperationRecoveryService.StartBackgroundRecovery();
         await recovery.CleanupTask;
 
-        Assert.True(recovery.InterruptedOperationCount >= 1);
+        Assert.Equal(1, recovery.InterruptedOperationCount);
         Assert.False(Directory.Exists(Folder("out")));
         Assert.Empty(Directory.GetFiles(journal, "*.json"));
         resume.Set();

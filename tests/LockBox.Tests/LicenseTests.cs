@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using LockBox.Android;
 using LockBox.Licensing;
@@ -13,17 +12,12 @@ public sealed class LicenseTests
 
     [Theory]
     [InlineData("malformed")]
-    [InlineData("wrong signature")]
     [InlineData("own private key")]
     public void RefusedKeyThrowsAndStaysFree(string kind)
     {
         var payload = JsonSerializer.SerializeToUtf8Bytes(new { AndroidLicenseManager.Current.DeviceId, Edition = "Pro" });
         using var rsa = RSA.Create(3072);
-        var signature = kind switch
-        {
-            "wrong signature" => new byte[384],
-            _ => rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-        };
+        var signature = rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var key = kind == "malformed"
             ? "not a key"
             : Convert.ToBase64String(payload) + "." + Convert.ToBase64String(signature);

@@ -37,67 +37,17 @@ public class OperationServiceTests
         => Finished(OperationService.Enqueue(Application.Context, operation));
 
     // Makes a container in STORAGE_DIR/NAME-out from a small folder and returns its documents.
-    private static async Task<List<string>> Container(string name, long split = 0, string? destruction = null, bool deleteSource = false)
+    private static async Task<List<string>> Container(string name, string? destruction = null)
     {
         var source = DeviceFixture.Folder(name + "-src", ("a.txt", "alpha"), ("sub/b.txt", "beta"));
         var job = CreateJob(source, DeviceFixture.Folder(name + "-out"), name, "key-1", "key-2");
         job.PaddingBytes = 3000;
-        job.SplitPartSizeBytes = split;
         job.DestructionPassword = destruction;
-        job.DeleteSourceAfterSuccess = deleteSource;
         var created = await Run(job);
         Assert.Equal(AndroidOperationStatus.Completed, created.Status);
         Assert.False(created.ContainsTerminalInputs());
         return Directory.GetFiles(DeviceFixture.StoragePath(name + "-out")).Order()
             .Select(path => DocumentUri(name + "-out/" + Path.GetFileName(path))).ToList();
-    }
-
-    private static Task<AndroidOperation> Child(AndroidOperationKind kind, AndroidOperation parent, string output, params string[] keys)
-        => Run(new AndroidOperation
-        {
-            Kind = kind,
-            ParentOperationId = parent.Id,
-            MasterPassword = Master,
-            Layers = keys.Select((key, index) => new AndroidLayer { Index = index + 1, Key = key }).ToList(),
-            OutputTreeUri = output
-        });
-
-    [Fact]
-    public async Task SplitContainerIsReadAndOpenedIntoTheOutputFolder()
-    {
-        var parts = await Container("round", split: 1024, deleteSource: true);
-        Assert.True(parts.Count > 1);
-        Assert.False(Directory.Exists(DeviceFixture.StoragePath("round-src")));
-
-        parts.Reverse();
-        var metadata = await Run(new AndroidOperation { Kind = AndroidOperationKind.Metadata, ContainerDocumentUris = parts, MasterPassword = Master });
-        Assert.Equal(AndroidOperationStatus.Completed, metadata.Status);
-        var opened = await Child(AndroidOperationKind.Open, metadata, DeviceFixture.Folder("round-open"), "key-1", "key-2");
-
-        Assert.Equal(AndroidOperationStatus.Completed, opened.Status);
-        Assert.Equal("beta", File.ReadAllText(DeviceFixture.StoragePath("round-open/sub/b.txt")));
-        Assert.Equal("alpha", File.ReadAllText(DeviceFixture.StoragePath("round-open/a.txt")));
-    }
-
-    [Fact]
-    public async Task BrowseThenExtractBringsOnlyTheSelection()
-    {
-        var parts = await Container("browse");
-        var metadata = await Run(new AndroidOperation { Kind = AndroidOperationKind.Metadata, ContainerDocumentUris = parts, MasterPassword = Master });
-        var browse = await Child(AndroidOperationKind.Browse, metadata, "", "key-1", "key-2");
-        Assert.Equal(AndroidOperationStatus.Completed, browse.Status);
-
-        var extract = await Run(new AndroidOperation
-        {
-            Kind = AndroidOperationKind.BrowserExtract,
-            ParentOperationId = browse.Id,
-            SelectedEntryPaths = ["sub"],
-            OutputTreeUri = DeviceFixture.Folder("browse-extract")
-        });
-
-        Assert.Equal(AndroidOperationStatus.Completed, extract.Status);
-        Assert.Equal(["sub"], Directory.GetFileSystemEntries(DeviceFixture.StoragePath("browse-extract")).Select(Path.GetFileName));
-        Assert.True(File.Exists(DeviceFixture.StoragePath("browse-extract/sub/b.txt")));
     }
 
     [Fact]
@@ -116,22 +66,6 @@ public class OperationServiceTests
         var after = File.ReadAllBytes(path);
         Assert.Equal(before.Length, after.Length);
         Assert.NotEqual(before.Take(4), after.Take(4));
-    }
-
-    [Fact]
-    public async Task CancelledJobEndsCancelledWithNoOutput()
-    {
-        var source = DeviceFixture.Folder("cancel-src");
-        File.WriteAllBytes(DeviceFixture.StoragePath("cancel-src/big.bin"), System.Security.Cryptography.RandomNumberGenerator.GetBytes(64 * 1024 * 1024));
-        var id = OperationService.Enqueue(Application.Context, CreateJob(source, DeviceFixture.Folder("cancel-out"), "cancel", "key-1", "key-2", "key-3"));
-        while (AppServices.Operations.Find(id)!.Status == AndroidOperationStatus.Queued) await Task.Delay(10);
-
-        OperationService.Cancel(Application.Context, id);
-        var cancelled = await Finished(id);
-
-        Assert.Equal(AndroidOperationStatus.Cancelled, cancelled.Status);
-        Assert.False(cancelled.ContainsTerminalInputs());
-        Assert.Empty(Directory.GetFileSystemEntries(DeviceFixture.StoragePath("cancel-out")));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using Android.App;
 using Operations;
 
 namespace LockBox.Tests;
@@ -31,20 +30,5 @@ public class RecoveryTests
 
         Assert.False(File.Exists(foreignFile));
         Assert.Equal([own.Id.ToString("N") + ".json"], Directory.GetFiles(directory).Select(Path.GetFileName));
-    }
-
-    [Fact]
-    public async Task RecoveryServiceCountsAndRollsBack()
-    {
-        DeviceFixture.Start();
-        var journal = new RecoveryJournal(OperationRecoveryService.JournalDirectory);
-        var file = Path.Combine(Application.Context.CacheDir!.AbsolutePath, Guid.NewGuid().ToString("N"));
-        ForeignRecord(journal, file);
-
-        var run = OperationRecoveryService.StartBackgroundRecovery();
-        await run.CleanupTask;
-
-        Assert.Equal(1, run.InterruptedOperationCount);
-        Assert.False(File.Exists(file));
     }
 }

@@ -65,40 +65,28 @@ public sealed class SchedulerTests : IDisposable
     }
 
     [Fact]
-    public void RemovedTaskNoLongerRuns()
+    public void ImportedTaskComesUnderNewIdsAndTheRemovedOriginalNoLongerRuns()
     {
-        var task = NewTask("Removed", DateTimeOffset.Now.AddMinutes(-1));
-        Scheduler.AddTask(task);
-        Scheduler.RemoveTask(task.Id);
+        var original = NewTask("Weekly", DateTimeOffset.Now.AddMinutes(-1));
+        original.Frequency = ContainerScheduleFrequency.Weekly;
+        Scheduler.AddTask(original);
+        var file = Export("exchange secret");
+        Assert.DoesNotContain("master secret", System.Text.Encoding.UTF8.GetString(file));
+        Scheduler.ImportTasks(new MemoryStream(file), "exchange secret", file.Length);
+        Scheduler.RemoveTask(original.Id);
 
         AlarmManager.DeliverDue();
 
-        Assert.Null(Find(task.Id));
-        Assert.DoesNotContain(AlarmManager.Scheduled, alarm => alarm.Operation.Intent.ComponentType == typeof(SchedulerAlarmReceiver));
-        Assert.DoesNotContain(AppServices.Operations.All(), job => job.SchedulerTaskId == task.Id.ToString());
-    }
-
-    [Fact]
-    public void ExportedTasksImportUnderNewIds()
-    {
-        var originals = new[] { NewTask("Daily", DateTimeOffset.Now.AddDays(1)), NewTask("Weekly", DateTimeOffset.Now.AddDays(2)) };
-        originals[1].Frequency = ContainerScheduleFrequency.Weekly;
-        foreach (var task in originals) Scheduler.AddTask(task);
-        var file = Export("exchange secret");
-        Assert.DoesNotContain("master secret", System.Text.Encoding.UTF8.GetString(file));
-
-        Assert.Equal(2, Scheduler.ImportTasks(new MemoryStream(file), "exchange secret", file.Length));
-
-        foreach (var original in originals)
-        {
-            var copies = Scheduler.Tasks().Where(task => task.Name == original.Name).ToList();
-            Assert.Equal(2, copies.Count);
-            var copy = Assert.Single(copies, task => task.Id != original.Id);
-            Assert.NotEqual(original.Template.Id, copy.Template.Id);
-            Assert.Equal((original.Frequency, original.StartAt, original.StartAt), (copy.Frequency, copy.StartAt, copy.NextRunAt!.Value));
-            Assert.Equal(original.Template.SourceTreeUri, copy.Template.SourceTreeUri);
-            Assert.Equal(original.Template.OutputName, copy.Template.OutputName);
-        }
+        // The copy keeps the definition under new ids, and its first run is the next one after now.
+        var copy = Assert.Single(Scheduler.Tasks());
+        Assert.NotEqual(original.Template.Id, copy.Template.Id);
+        Assert.Equal((original.Frequency, original.StartAt, original.Template.SourceTreeUri, original.Template.OutputName),
+            (copy.Frequency, copy.StartAt, copy.Template.SourceTreeUri, copy.Template.OutputName));
+        Assert.Equal(original.StartAt.LocalDateTime.AddDays(7), copy.NextRunAt!.Value.LocalDateTime);
+        // The removed original's due alarm went with it: only the copy's remains, and nothing ran.
+        Assert.Equal([copy.NextRunAt.Value.ToUnixTimeMilliseconds()], AlarmManager.Scheduled
+            .Where(alarm => alarm.Operation.Intent.ComponentType == typeof(SchedulerAlarmReceiver)).Select(alarm => alarm.TriggerAtMillis));
+        Assert.DoesNotContain(AppServices.Operations.All(), job => job.SchedulerTaskId == original.Id.ToString());
     }
 
     [Fact]
