@@ -27,8 +27,11 @@ public sealed class ContainerCreateOptions
     public LicenseEdition Edition { get; init; }
 }
 
-/// <summary>The destruction password was given; the message is the wrong-password one, so it gives nothing away.</summary>
-public sealed class ContainerDestructionException() : InvalidOperationException(Localizer.Translate("ErrorWrongPassword"));
+/// <summary>
+/// The destruction password was given; the message is the wrong-password one, so it gives nothing away.
+/// </summary>
+public sealed class ContainerDestructionException()
+    : InvalidOperationException(Localizer.Translate("ErrorWrongPassword"));
 
 /// <summary>
 /// Builds and opens .lbx containers: "LBX1" | header length (int32 LE) | JSON header | payload, the
@@ -37,11 +40,15 @@ public sealed class ContainerDestructionException() : InvalidOperationException(
 /// </summary>
 public sealed class ContainerEngine(string journalDirectory)
 {
-    internal const int ChunkSize = 1 << 20, TagSize = 16;
+    internal const int ChunkSize = 1 << 20;
+    internal const int TagSize = 16;
 
     public static int MaxLayers(LicenseEdition edition) => edition == LicenseEdition.Pro ? 10 : 3;
 
-    public IReadOnlyList<string> Create(ContainerCreateOptions options, IProgress<double>? progress, CancellationToken cancellationToken)
+    public IReadOnlyList<string> Create(
+        ContainerCreateOptions options,
+        IProgress<double>? progress,
+        CancellationToken cancellationToken)
     {
         CheckLayerCount(options.Layers.Count, options.Edition);
         var paths = new List<string>();
@@ -51,8 +58,6 @@ public sealed class ContainerEngine(string journalDirectory)
             WriteArchive(options, archivePath, progress, cancellationToken);
             var metadata = new ContainerMetadata
             {
-                CreatedAt = DateTimeOffset.UtcNow,
-                Compression = options.Compression,
                 ArchiveLength = new FileInfo(archivePath).Length,
                 PaddingBytes = options.PaddingBytes,
                 Layers = options.Layers.Select((layer, index) => new ContainerLayerMetadata
@@ -74,11 +79,18 @@ public sealed class ContainerEngine(string journalDirectory)
             foreach (var layer in metadata.Layers)
                 layers = new LayerStream(layers, layer, options.Layers[layer.Index - 1].Key, encrypt: true);
             using var payload = layers;
-            var header = JsonSerializer.SerializeToUtf8Bytes(SealHeader(metadata, options.MasterPassword, options.DestructionPassword));
+            var header = JsonSerializer.SerializeToUtf8Bytes(SealHeader(
+                metadata,
+                options.MasterPassword,
+                options.DestructionPassword));
             var length = PayloadLength(metadata);
             // Parts only when splitting is asked for and one file would be larger than a part.
             var split = options.SplitPartSizeBytes > 0 && 8 + header.Length + length > options.SplitPartSizeBytes;
-            using var output = new PartWriter(operation, Path.Combine(options.OutputDirectory, options.OutputName), split ? options.SplitPartSizeBytes : 0, paths);
+            using var output = new PartWriter(
+                operation,
+                Path.Combine(options.OutputDirectory, options.OutputName),
+                split ? options.SplitPartSizeBytes : 0,
+                paths);
             var prefix = new byte[8];
             "LBX1"u8.CopyTo(prefix);
             BinaryPrimitives.WriteInt32LittleEndian(prefix.AsSpan(4), header.Length);
@@ -89,19 +101,32 @@ public sealed class ContainerEngine(string journalDirectory)
         return paths;
     }
 
-    public ContainerMetadata ReadMetadata(IReadOnlyList<string> containerPaths, string masterPassword, LicenseEdition edition)
+    public ContainerMetadata ReadMetadata(
+        IReadOnlyList<string> containerPaths,
+        string masterPassword,
+        LicenseEdition edition)
     {
         using var payload = OpenPayload(containerPaths, masterPassword, out var metadata);
         CheckLayerCount(metadata.Layers.Count, edition);
         return metadata;
     }
 
-    public void DecryptArchive(IReadOnlyList<string> containerPaths, string masterPassword, IReadOnlyList<string> layerKeys, string archivePath, IProgress<double>? progress, CancellationToken cancellationToken)
+    public void DecryptArchive(
+        IReadOnlyList<string> containerPaths,
+        string masterPassword,
+        IReadOnlyList<string> layerKeys,
+        string archivePath,
+        IProgress<double>? progress,
+        CancellationToken cancellationToken)
     {
         var layers = OpenPayload(containerPaths, masterPassword, out var metadata);
         // Layer N is the outermost, so it comes off first.
         foreach (var layer in metadata.Layers.OrderByDescending(layer => layer.Index))
-            layers = new LayerStream(layers, layer, layerKeys.ElementAtOrDefault(layer.Index - 1) ?? "", encrypt: false);
+            layers = new LayerStream(
+                layers,
+                layer,
+                layerKeys.ElementAtOrDefault(layer.Index - 1) ?? "",
+                encrypt: false);
         using var payload = layers;
         var advance = Advance(progress, metadata.ArchiveLength + metadata.PaddingBytes);
         Journaled(RecoverableOperationKind.DecryptContainer, operation =>
@@ -125,11 +150,19 @@ public sealed class ContainerEngine(string journalDirectory)
     }
 
     // selectedPaths null: everything; a selected folder brings what it holds.
-    public void Extract(string archivePath, string outputDirectory, IReadOnlyCollection<string>? selectedPaths, IProgress<double>? progress, CancellationToken cancellationToken)
+    public void Extract(
+        string archivePath,
+        string outputDirectory,
+        IReadOnlyCollection<string>? selectedPaths,
+        IProgress<double>? progress,
+        CancellationToken cancellationToken)
     {
         using var archive = ZipFile.OpenRead(archivePath);
-        var entries = archive.Entries.Where(entry => selectedPaths is null || selectedPaths.Any(selected =>
-            entry.FullName.TrimEnd('/') == selected || entry.FullName.StartsWith(selected + "/", StringComparison.Ordinal))).ToList();
+        var entries = archive.Entries
+            .Where(entry => selectedPaths is null || selectedPaths.Any(selected =>
+                entry.FullName.TrimEnd('/') == selected ||
+                entry.FullName.StartsWith(selected + "/", StringComparison.Ordinal)))
+            .ToList();
         var advance = Advance(progress, entries.Sum(entry => entry.Length));
         var root = Path.GetFullPath(outputDirectory);
         Journaled(RecoverableOperationKind.ExtractContainer, operation =>
@@ -155,7 +188,7 @@ public sealed class ContainerEngine(string journalDirectory)
 
     // A record is saved before the first write and discarded once the work is done; any failure
     // or cancel rolls back what the record lists.
-    void Journaled(RecoverableOperationKind kind, Action<JournaledOperation> work)
+    private void Journaled(RecoverableOperationKind kind, Action<JournaledOperation> work)
     {
         var journal = new RecoveryJournal(journalDirectory);
         var record = journal.CreateRecord(kind);
@@ -173,7 +206,11 @@ public sealed class ContainerEngine(string journalDirectory)
         journal.Discard(record);
     }
 
-    static void WriteArchive(ContainerCreateOptions options, string archivePath, IProgress<double>? progress, CancellationToken cancellationToken)
+    private static void WriteArchive(
+        ContainerCreateOptions options,
+        string archivePath,
+        IProgress<double>? progress,
+        CancellationToken cancellationToken)
     {
         var root = new DirectoryInfo(options.SourceDirectory);
         var files = root.EnumerateFiles("*", SearchOption.AllDirectories).ToList();
@@ -185,15 +222,21 @@ public sealed class ContainerEngine(string journalDirectory)
         foreach (var file in files)
         {
             using var input = file.OpenRead();
-            using var output = zip.CreateEntry(Relative(file), options.Compression ? CompressionLevel.Optimal : CompressionLevel.NoCompression).Open();
+            using var output = zip.CreateEntry(
+                Relative(file),
+                options.Compression ? CompressionLevel.Optimal : CompressionLevel.NoCompression).Open();
             Copy(input, output, long.MaxValue, advance, cancellationToken);
         }
 
-        string Relative(FileSystemInfo item) => Path.GetRelativePath(root.FullName, item.FullName).Replace(Path.DirectorySeparatorChar, '/');
+        string Relative(FileSystemInfo item)
+            => Path.GetRelativePath(root.FullName, item.FullName).Replace(Path.DirectorySeparatorChar, '/');
     }
 
     // Opens the joined parts at the payload once the password and the parts' total length check out.
-    static Stream OpenPayload(IReadOnlyList<string> containerPaths, string masterPassword, out ContainerMetadata metadata)
+    private static Stream OpenPayload(
+        IReadOnlyList<string> containerPaths,
+        string masterPassword,
+        out ContainerMetadata metadata)
     {
         var parts = containerPaths.OrderBy(PartNumber).Select(path => new FileInfo(path)).ToList();
         var input = new JoinedStream(parts.Select(part => part.FullName).ToList());
@@ -205,7 +248,9 @@ public sealed class ContainerEngine(string journalDirectory)
             if (!prefix.AsSpan(0, 4).SequenceEqual("LBX1"u8) || headerLength is < 2 or > ChunkSize) throw Damaged();
             var header = new byte[headerLength];
             input.ReadExactly(header);
-            metadata = OpenHeader(JsonSerializer.Deserialize<ContainerHeader>(header) ?? throw Damaged(), masterPassword);
+            metadata = OpenHeader(
+                JsonSerializer.Deserialize<ContainerHeader>(header) ?? throw Damaged(),
+                masterPassword);
             if (parts.Sum(part => part.Length) != 8 + headerLength + PayloadLength(metadata))
                 throw new InvalidOperationException(Localizer.Translate("ErrorContainerPartsMissing"));
             return input;
@@ -218,17 +263,20 @@ public sealed class ContainerEngine(string journalDirectory)
         }
     }
 
-    static ContainerHeader SealHeader(ContainerMetadata metadata, string masterPassword, string? destructionPassword)
+    private static ContainerHeader SealHeader(
+        ContainerMetadata metadata,
+        string masterPassword,
+        string? destructionPassword)
     {
-        var plain = JsonSerializer.SerializeToUtf8Bytes(metadata);
         var header = new ContainerHeader
         {
             Salt = RandomNumberGenerator.GetBytes(16),
-            Nonce = RandomNumberGenerator.GetBytes(12),
-            Metadata = new byte[plain.Length + TagSize]
+            Nonce = RandomNumberGenerator.GetBytes(12)
         };
-        using (var aes = new AesGcm(DeriveKey(masterPassword, header.Salt, 32), TagSize))
-            aes.Encrypt(header.Nonce, plain, header.Metadata.AsSpan(0, plain.Length), header.Metadata.AsSpan(plain.Length));
+        header.Metadata = Seal(
+            DeriveKey(masterPassword, header.Salt, 32),
+            header.Nonce,
+            JsonSerializer.SerializeToUtf8Bytes(metadata));
         if (!string.IsNullOrEmpty(destructionPassword))
         {
             header.DestructionSalt = RandomNumberGenerator.GetBytes(16);
@@ -237,13 +285,12 @@ public sealed class ContainerEngine(string journalDirectory)
         return header;
     }
 
-    static ContainerMetadata OpenHeader(ContainerHeader header, string masterPassword)
+    private static ContainerMetadata OpenHeader(ContainerHeader header, string masterPassword)
     {
-        var plain = new byte[header.Metadata.Length - TagSize];
+        byte[] plain;
         try
         {
-            using var aes = new AesGcm(DeriveKey(masterPassword, header.Salt, 32), TagSize);
-            aes.Decrypt(header.Nonce, header.Metadata.AsSpan(0, plain.Length), header.Metadata.AsSpan(plain.Length), plain);
+            plain = Unseal(DeriveKey(masterPassword, header.Salt, 32), header.Nonce, header.Metadata);
         }
         catch (AuthenticationTagMismatchException)
         {
@@ -256,14 +303,17 @@ public sealed class ContainerEngine(string journalDirectory)
         return JsonSerializer.Deserialize<ContainerMetadata>(plain) ?? throw Damaged();
     }
 
-    static void CheckLayerCount(int count, LicenseEdition edition)
+    private static void CheckLayerCount(int count, LicenseEdition edition)
     {
         if (count < 1 || count > MaxLayers(edition))
-            throw new InvalidOperationException(Localizer.Translate("LicenseRestrictionLayerCount", MaxLayers(edition), EditionLabels.EditionName(edition)));
+            throw new InvalidOperationException(Localizer.Translate(
+                "LicenseRestrictionLayerCount",
+                MaxLayers(edition),
+                EditionLabels.EditionName(edition)));
     }
 
     // Each layer adds one tag per started 1 MiB of its input.
-    static long PayloadLength(ContainerMetadata metadata)
+    private static long PayloadLength(ContainerMetadata metadata)
     {
         var length = metadata.ArchiveLength + metadata.PaddingBytes;
         foreach (var _ in metadata.Layers) length += TagSize * ((length + ChunkSize - 1) / ChunkSize);
@@ -271,14 +321,19 @@ public sealed class ContainerEngine(string journalDirectory)
     }
 
     // Reports the share from..from+span of the work as bytes of total go by.
-    static Action<int> Advance(IProgress<double>? progress, long total, double from = 0, double span = 1)
+    private static Action<int> Advance(IProgress<double>? progress, long total, double from = 0, double span = 1)
     {
         long done = 0;
         return read => progress?.Report(from + span * (done += read) / Math.Max(1, total));
     }
 
     // Copies up to count bytes in 1 MiB chunks.
-    static void Copy(Stream from, Stream to, long count, Action<int> advance, CancellationToken cancellationToken)
+    private static void Copy(
+        Stream from,
+        Stream to,
+        long count,
+        Action<int> advance,
+        CancellationToken cancellationToken)
     {
         var buffer = new byte[ChunkSize];
         for (int read; count > 0 && (read = from.Read(buffer, 0, (int)Math.Min(count, ChunkSize))) > 0; count -= read)
@@ -290,15 +345,34 @@ public sealed class ContainerEngine(string journalDirectory)
     }
 
     // Parts sort by the number after ".lbx"; a single unsplit file has none.
-    static long PartNumber(string path)
-        => long.TryParse(Regex.Match(path, @"\.lbx(\d+)$", RegexOptions.IgnoreCase).Groups[1].Value, out var number) ? number : 0;
+    private static long PartNumber(string path)
+        => long.TryParse(
+            Regex.Match(path, @"\.lbx(\d+)$", RegexOptions.IgnoreCase).Groups[1].Value,
+            out var number) ? number : 0;
 
     internal static byte[] DeriveKey(string secret, byte[] salt, int length)
         => Rfc2898DeriveBytes.Pbkdf2(secret, salt, 200_000, HashAlgorithmName.SHA256, length);
 
+    // AES-GCM with the tag after the text, as the header and the scheduler's exchange file keep it.
+    internal static byte[] Seal(byte[] key, byte[] nonce, byte[] plain)
+    {
+        var text = new byte[plain.Length + TagSize];
+        using var aes = new AesGcm(key, TagSize);
+        aes.Encrypt(nonce, plain, text.AsSpan(0, plain.Length), text.AsSpan(plain.Length));
+        return text;
+    }
+
+    internal static byte[] Unseal(byte[] key, byte[] nonce, byte[] text)
+    {
+        var plain = new byte[text.Length - TagSize];
+        using var aes = new AesGcm(key, TagSize);
+        aes.Decrypt(nonce, text.AsSpan(0, plain.Length), text.AsSpan(plain.Length), plain);
+        return plain;
+    }
+
     internal static InvalidOperationException Damaged() => new(Localizer.Translate("ErrorContainerDamaged"));
 
-    sealed class ContainerHeader
+    private sealed class ContainerHeader
     {
         public byte[] Salt { get; set; } = [];
         public byte[] Nonce { get; set; } = [];
@@ -315,7 +389,9 @@ public sealed class ContainerEngine(string journalDirectory)
         public void CreateDirectory(string path)
         {
             var missing = new List<string>();
-            for (var directory = Path.GetFullPath(path); !Directory.Exists(directory); directory = Path.GetDirectoryName(directory)!)
+            for (var directory = Path.GetFullPath(path);
+                 !Directory.Exists(directory);
+                 directory = Path.GetDirectoryName(directory)!)
                 missing.Add(directory);
             if (missing.Count == 0) return;
             record.CreatedDirectories.AddRange(missing);

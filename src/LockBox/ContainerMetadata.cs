@@ -6,8 +6,6 @@ namespace LockBox;
 /// </summary>
 public sealed class ContainerMetadata
 {
-    public DateTimeOffset CreatedAt { get; set; }
-    public bool Compression { get; set; }
     public long ArchiveLength { get; set; }
     public long PaddingBytes { get; set; }
     public List<ContainerLayerMetadata> Layers { get; set; } = [];

@@ -5,13 +5,17 @@ using static LockBox.ContainerEngine;
 namespace LockBox;
 
 /// <summary>Base of the engine's streams, which only go forward.</summary>
-abstract class ForwardStream : Stream
+internal abstract class ForwardStream : Stream
 {
     public override bool CanRead => false;
     public override bool CanSeek => false;
     public override bool CanWrite => false;
     public override long Length => throw new NotSupportedException();
-    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+    public override long Position
+    {
+        get => throw new NotSupportedException();
+        set => throw new NotSupportedException();
+    }
     public override void Flush() { }
     public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
     public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
@@ -24,15 +28,17 @@ abstract class ForwardStream : Stream
 /// ciphertext and its tag, decrypting does the reverse. Chunk i uses the layer's nonce with its last
 /// 4 bytes XOR i (big-endian), so chunks cannot be reordered unnoticed.
 /// </summary>
-sealed class LayerStream : ForwardStream
+internal sealed class LayerStream : ForwardStream
 {
-    readonly Stream _inner;
-    readonly AesGcm _aes;
-    readonly byte[] _nonce, _buffer = new byte[ChunkSize + TagSize];
-    readonly bool _encrypt;
-    readonly int _index;
-    int _offset, _count;
-    uint _chunk;
+    private readonly Stream _inner;
+    private readonly AesGcm _aes;
+    private readonly byte[] _nonce;
+    private readonly byte[] _buffer = new byte[ChunkSize + TagSize];
+    private readonly bool _encrypt;
+    private readonly int _index;
+    private int _offset;
+    private int _count;
+    private uint _chunk;
 
     public LayerStream(Stream inner, ContainerLayerMetadata layer, string key, bool encrypt)
     {
@@ -51,7 +57,9 @@ sealed class LayerStream : ForwardStream
             var read = _inner.ReadAtLeast(_buffer.AsSpan(0, chunk), chunk, throwOnEndOfStream: false);
             if (read == 0) return 0;
             var nonce = (byte[])_nonce.Clone();
-            BinaryPrimitives.WriteUInt32BigEndian(nonce.AsSpan(8), BinaryPrimitives.ReadUInt32BigEndian(nonce.AsSpan(8)) ^ _chunk++);
+            BinaryPrimitives.WriteUInt32BigEndian(
+                nonce.AsSpan(8),
+                BinaryPrimitives.ReadUInt32BigEndian(nonce.AsSpan(8)) ^ _chunk++);
             // In place: the chunk's text and then its tag.
             _count = _encrypt ? read + TagSize : read - TagSize;
             var text = _buffer.AsSpan(0, Math.Min(read, _count));
@@ -84,10 +92,10 @@ sealed class LayerStream : ForwardStream
 }
 
 /// <summary>Reads the container's parts one after another as one stream.</summary>
-sealed class JoinedStream(IReadOnlyList<string> paths) : ForwardStream
+internal sealed class JoinedStream(IReadOnlyList<string> paths) : ForwardStream
 {
-    int _index;
-    FileStream? _part;
+    private int _index;
+    private FileStream? _part;
 
     public override bool CanRead => true;
 
@@ -112,9 +120,13 @@ sealed class JoinedStream(IReadOnlyList<string> paths) : ForwardStream
 }
 
 /// <summary>Writes the container as one file, or with a part size as NAME001, NAME002, ... of that size.</summary>
-sealed class PartWriter(JournaledOperation operation, string path, long partSize, List<string> paths) : ForwardStream
+internal sealed class PartWriter(
+    JournaledOperation operation,
+    string path,
+    long partSize,
+    List<string> paths) : ForwardStream
 {
-    FileStream? _part;
+    private FileStream? _part;
 
     public override bool CanWrite => true;
 

@@ -1,9 +1,6 @@
 namespace LockBox;
 
-/// <summary>
-/// The interrupted-work texts, kept in code so the startup notice can be shown even before the
-/// catalog is read; the catalog does not repeat them.
-/// </summary>
+/// <summary>The interrupted-work notice's title and message in English and German.</summary>
 internal static class OperationRecoveryTranslations
 {
     private static readonly Dictionary<string, Dictionary<string, string>> Texts = new(StringComparer.OrdinalIgnoreCase)
@@ -11,12 +8,14 @@ internal static class OperationRecoveryTranslations
         ["en"] = new()
         {
             ["InterruptedOperationTitle"] = "Interrupted work",
-            ["InterruptedOperationMessage"] = "LockBox was closed while a job was running. Its unfinished output has been removed; please run it again."
+            ["InterruptedOperationMessage"] = "LockBox was closed while a job was running. " +
+                "Its unfinished output has been removed; please run it again."
         },
         ["de"] = new()
         {
             ["InterruptedOperationTitle"] = "Unterbrochene Arbeit",
-            ["InterruptedOperationMessage"] = "LockBox wurde beendet, während ein Auftrag lief. Seine unfertige Ausgabe wurde entfernt; bitte führen Sie ihn erneut aus."
+            ["InterruptedOperationMessage"] = "LockBox wurde beendet, während ein Auftrag lief. " +
+                "Seine unfertige Ausgabe wurde entfernt; bitte führen Sie ihn erneut aus."
         }
     };
 

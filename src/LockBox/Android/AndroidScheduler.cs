@@ -99,7 +99,8 @@ internal sealed class AndroidScheduler
                     run.SchedulerTaskId = task.Id.ToString();
                     run.LicenseEdition = AndroidLicenseManager.Current.Edition;
                     run.OutputName = Path.GetFileNameWithoutExtension(template.OutputName)
-                        + now.ToString("-yyyyMMdd-HHmm", CultureInfo.InvariantCulture) + Path.GetExtension(template.OutputName);
+                        + now.ToString("-yyyyMMdd-HHmm", CultureInfo.InvariantCulture)
+                        + Path.GetExtension(template.OutputName);
                     runs.Add(run);
                     task.LastRunAt = now;
                 }
@@ -145,15 +146,18 @@ internal sealed class AndroidScheduler
 
     public void ExportTasks(Stream output, string password)
     {
-        var file = new ExchangeFile { Version = 1, Salt = RandomNumberGenerator.GetBytes(16), Nonce = RandomNumberGenerator.GetBytes(12) };
+        var file = new ExchangeFile
+        {
+            Version = 1,
+            Salt = RandomNumberGenerator.GetBytes(16),
+            Nonce = RandomNumberGenerator.GetBytes(12)
+        };
         var key = DeriveKey(password, file.Salt);
         byte[] plain;
         lock (_sync) plain = JsonSerializer.SerializeToUtf8Bytes(_state.Tasks);
         try
         {
-            file.Ciphertext = new byte[plain.Length + 16];
-            using var aes = new AesGcm(key, 16);
-            aes.Encrypt(file.Nonce, plain, file.Ciphertext.AsSpan(0, plain.Length), file.Ciphertext.AsSpan(plain.Length));
+            file.Ciphertext = ContainerEngine.Seal(key, file.Nonce, plain);
             JsonSerializer.Serialize(output, file);
         }
         finally
@@ -174,16 +178,15 @@ internal sealed class AndroidScheduler
                 throw new InvalidOperationException(Localizer.Translate("SchedulerExchangeTooLarge"));
 
         List<AndroidScheduledTask> imported;
-        byte[]? key = null, plain = null;
+        byte[]? key = null;
+        byte[]? plain = null;
         try
         {
             var file = JsonSerializer.Deserialize<ExchangeFile>(buffer.ToArray());
             if (file is not { Version: 1, Salt.Length: 16, Nonce.Length: 12, Ciphertext.Length: >= 16 })
                 throw new JsonException();
             key = DeriveKey(password, file.Salt);
-            plain = new byte[file.Ciphertext.Length - 16];
-            using var aes = new AesGcm(key, 16);
-            aes.Decrypt(file.Nonce, file.Ciphertext.AsSpan(0, plain.Length), file.Ciphertext.AsSpan(plain.Length), plain);
+            plain = ContainerEngine.Unseal(key, file.Nonce, file.Ciphertext);
             imported = JsonSerializer.Deserialize<List<AndroidScheduledTask>>(plain) ?? [];
         }
         catch (Exception exception) when (exception is JsonException or CryptographicException)
@@ -245,7 +248,10 @@ internal sealed class AndroidScheduler
     // Runs are counted from StartAt in local wall-clock time, so a monthly task keeps its day
     // (31 Jan, 28 Feb, 31 Mar) and a daily one its hour across daylight saving. Returns the first
     // run after `now` and how many runs after `due` it passed.
-    private static (DateTimeOffset Next, int Missed) NextRun(AndroidScheduledTask task, DateTimeOffset due, DateTimeOffset now)
+    private static (DateTimeOffset Next, int Missed) NextRun(
+        AndroidScheduledTask task,
+        DateTimeOffset due,
+        DateTimeOffset now)
     {
         var start = task.StartAt.LocalDateTime;
         var missed = 0;

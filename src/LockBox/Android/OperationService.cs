@@ -139,9 +139,7 @@ internal sealed class OperationService : Service
                 case AndroidOperationKind.Open:
                     engine.DecryptArchive(ParentContainer(operation), operation.MasterPassword, LayerKeys(operation),
                         Path.Combine(cache, "archive.zip"), progress.Part(0, 0.5), token);
-                    engine.Extract(Path.Combine(cache, "archive.zip"), Path.Combine(cache, "extracted"), null, progress.Part(0.5, 0.4), token);
-                    await storage.CopyDirectoryToTreeAsync(Path.Combine(cache, "extracted"), operation.OutputTreeUri, token, Created);
-                    operation.Message = Localizer.Translate("AndroidContainerOpened");
+                    await ExtractToOutputAsync(Path.Combine(cache, "archive.zip"), null, progress.Part(0.5, 0.4));
                     break;
                 case AndroidOperationKind.Browse:
                     Browse(operation, engine, cache, progress, token);
@@ -149,15 +147,29 @@ internal sealed class OperationService : Service
                     break;
                 case AndroidOperationKind.BrowserExtract:
                     var parent = AppServices.Operations.Find(operation.ParentOperationId ?? Guid.Empty);
-                    var session = JsonSerializer.Deserialize<AndroidBrowseResult>(File.ReadAllText(parent?.BrowserSessionPath
+                    var session = JsonSerializer.Deserialize<AndroidBrowseResult>(File.ReadAllText(
+                        parent?.BrowserSessionPath
                         ?? throw new InvalidOperationException(Localizer.Translate("ErrorMessageGeneric"))))!;
-                    engine.Extract(session.ArchivePath, Path.Combine(cache, "extracted"), operation.SelectedEntryPaths, progress.Part(0, 0.9), token);
-                    await storage.CopyDirectoryToTreeAsync(Path.Combine(cache, "extracted"), operation.OutputTreeUri, token, Created);
-                    operation.Message = Localizer.Translate("AndroidContainerOpened");
+                    await ExtractToOutputAsync(
+                        session.ArchivePath,
+                        operation.SelectedEntryPaths,
+                        progress.Part(0, 0.9));
                     break;
             }
             operation.Status = AndroidOperationStatus.Completed;
             operation.Progress = 1;
+
+            // Open and a browse selection both end here: the archive's entries go to the output folder.
+            async Task ExtractToOutputAsync(
+                string archive,
+                IReadOnlyCollection<string>? selection,
+                IProgress<double> part)
+            {
+                var extracted = Path.Combine(cache, "extracted");
+                engine.Extract(archive, extracted, selection, part, token);
+                await storage.CopyDirectoryToTreeAsync(extracted, operation.OutputTreeUri, token, Created);
+                operation.Message = Localizer.Translate("AndroidContainerOpened");
+            }
         }
         catch (Exception exception)
         {
@@ -178,10 +190,19 @@ internal sealed class OperationService : Service
             AppServices.Scheduler.RecordRunResult(taskId, operation);
     }
 
-    private static async Task CreateAsync(AndroidOperation operation, SafStorage storage, ContainerEngine engine, string cache,
-        JobProgress progress, CancellationToken token, Action<string> created)
+    private static async Task CreateAsync(
+        AndroidOperation operation,
+        SafStorage storage,
+        ContainerEngine engine,
+        string cache,
+        JobProgress progress,
+        CancellationToken token,
+        Action<string> created)
     {
-        var source = await storage.CopyTreeToDirectoryAsync(operation.SourceTreeUri, Path.Combine(cache, "source"), token);
+        var source = await storage.CopyTreeToDirectoryAsync(
+            operation.SourceTreeUri,
+            Path.Combine(cache, "source"),
+            token);
         var name = operation.OutputName.EndsWith(".lbx", StringComparison.OrdinalIgnoreCase)
             ? operation.OutputName
             : operation.OutputName + ".lbx";
@@ -191,8 +212,13 @@ internal sealed class OperationService : Service
             OutputDirectory = Path.Combine(cache, "output"),
             OutputName = name,
             MasterPassword = operation.MasterPassword,
-            DestructionPassword = string.IsNullOrEmpty(operation.DestructionPassword) ? null : operation.DestructionPassword,
-            Layers = operation.Layers.OrderBy(layer => layer.Index).Select(layer => new ContainerLayerSpec(layer.AlgorithmId, layer.Key)).ToList(),
+            DestructionPassword = string.IsNullOrEmpty(operation.DestructionPassword)
+                ? null
+                : operation.DestructionPassword,
+            Layers = operation.Layers
+                .OrderBy(layer => layer.Index)
+                .Select(layer => new ContainerLayerSpec(layer.AlgorithmId, layer.Key))
+                .ToList(),
             Compression = operation.CompressionEnabled,
             PaddingBytes = operation.PaddingBytes,
             SplitPartSizeBytes = operation.SplitPartSizeBytes,
@@ -207,10 +233,16 @@ internal sealed class OperationService : Service
             storage.DeleteTreeContents(operation.SourceTreeUri);
         else if (operation.DeleteSourceAfterSuccess)
             storage.DeleteTree(operation.SourceTreeUri);
-        operation.Message = Localizer.Translate("AndroidContainerCreated", string.Join(", ", files.Select(Path.GetFileName)));
+        operation.Message = Localizer.Translate(
+            "AndroidContainerCreated",
+            string.Join(", ", files.Select(Path.GetFileName)));
     }
 
-    private static async Task ReadMetadataAsync(AndroidOperation operation, SafStorage storage, ContainerEngine engine, string cache,
+    private static async Task ReadMetadataAsync(
+        AndroidOperation operation,
+        SafStorage storage,
+        ContainerEngine engine,
+        string cache,
         CancellationToken token)
     {
         var folder = Path.Combine(cache, "container");
@@ -238,10 +270,21 @@ internal sealed class OperationService : Service
             string.Join(", ", metadata.Layers.OrderBy(layer => layer.Index).Select(layer => layer.AlgorithmId)));
     }
 
-    private static void Browse(AndroidOperation operation, ContainerEngine engine, string cache, JobProgress progress, CancellationToken token)
+    private static void Browse(
+        AndroidOperation operation,
+        ContainerEngine engine,
+        string cache,
+        JobProgress progress,
+        CancellationToken token)
     {
         var archive = Path.Combine(cache, "archive.zip");
-        engine.DecryptArchive(ParentContainer(operation), operation.MasterPassword, LayerKeys(operation), archive, progress.Part(0, 0.9), token);
+        engine.DecryptArchive(
+            ParentContainer(operation),
+            operation.MasterPassword,
+            LayerKeys(operation),
+            archive,
+            progress.Part(0, 0.9),
+            token);
         var parent = AppServices.Operations.Find(operation.ParentOperationId!.Value)!;
         var result = new AndroidBrowseResult
         {
@@ -271,7 +314,8 @@ internal sealed class OperationService : Service
     {
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Write);
         var buffer = new byte[1024 * 1024];
-        for (long written = 0, length = stream.Length; written < length; written += buffer.Length)
+        var length = stream.Length;
+        for (long written = 0; written < length; written += buffer.Length)
         {
             RandomNumberGenerator.Fill(buffer);
             stream.Write(buffer, 0, (int)Math.Min(buffer.Length, length - written));

@@ -27,7 +27,6 @@ public sealed class ActivityAttribute : Attribute
 [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = false)]
 public sealed class IntentFilterAttribute(string[] actions) : Attribute
 {
-    public string[] Actions { get; } = actions;
     public string[]? Categories { get; set; }
     public string? DataMimeType { get; set; }
     public string? DataScheme { get; set; }

@@ -8,6 +8,4 @@ public class Application : Context
     private static readonly Application Instance = new();
 
     public static Context Context => Instance;
-
-    public override Context? ApplicationContext => Instance;
 }

@@ -12,9 +12,6 @@ public enum NotificationImportance
 
 public class NotificationChannel(string id, string? name, NotificationImportance importance) : Java.Lang.Object
 {
-    public string Id { get; } = id;
-    public string? Name { get; } = name;
-    public NotificationImportance Importance { get; } = importance;
     public string? Description { get; set; }
 }
 
