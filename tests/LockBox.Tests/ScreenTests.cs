@@ -69,7 +69,10 @@ public class ScreenTests
             "pick-folder screen-open-result");
         _host = new HostSession(HostDevice.DataDirectory, HostDevice.StorageDirectory);
         Do("tap OperationsButton", "tap Operation1", "tap MetadataNextButton", "type OpenMasterPasswordTextBox master-1",
-            "tap OpenOutputFolderButton", "pick-folder screen-open-result", "type OpenLayerKey1 key-1", "tap OpenStartButton");
+            "tap OpenStartButton");
+        Assert.Contains("Choose the output folder.", _screen);
+        Do("press OK", "tap OpenOutputFolderButton", "pick-folder screen-open-result", "type OpenLayerKey1 key-1",
+            "tap OpenStartButton");
         Assert.Contains("Completed", WaitForJob());
         Assert.Equal("beta", File.ReadAllText(DeviceFixture.StoragePath("screen-open-result/sub/b.txt")));
     }

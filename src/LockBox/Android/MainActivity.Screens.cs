@@ -325,6 +325,17 @@ public sealed partial class MainActivity
             value => _open.MasterPassword = value);
     }
 
+    // Both the open screen and the keys screen refuse to queue a job without these.
+    private void ValidateOpenInputs()
+    {
+        if (!_open.Browse && string.IsNullOrWhiteSpace(_open.OutputTreeUri))
+            throw new InvalidOperationException(Localizer.Translate("ErrorChooseOutputFolder"));
+        ValidateSecret(
+            _open.MasterPassword,
+            Localizer.Translate("ErrorEnterMasterPassword"),
+            Localizer.Translate("MasterPasswordLabel"));
+    }
+
     // The metadata job found the layers; one key is asked per layer, then the open or browse job
     // works on the metadata job's copy of the container.
     private void ShowOpenKeys(AndroidOperation metadataOperation)
@@ -355,6 +366,7 @@ public sealed partial class MainActivity
             {
                 try
                 {
+                    ValidateOpenInputs();
                     foreach (var layer in _open.Layers)
                         ValidateSecret(
                             layer.Key,

@@ -777,12 +777,7 @@ public sealed partial class MainActivity : Activity
         {
             if (_open.ContainerUris.Count == 0)
                 throw new InvalidOperationException(Localizer.Translate("ErrorChooseContainerPath"));
-            if (!_open.Browse && string.IsNullOrWhiteSpace(_open.OutputTreeUri))
-                throw new InvalidOperationException(Localizer.Translate("ErrorChooseOutputFolder"));
-            ValidateSecret(
-                _open.MasterPassword,
-                Localizer.Translate("ErrorEnterMasterPassword"),
-                Localizer.Translate("MasterPasswordLabel"));
+            ValidateOpenInputs();
             var operation = new AndroidOperation
             {
                 Kind = AndroidOperationKind.Metadata,
