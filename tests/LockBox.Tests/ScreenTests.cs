@@ -28,7 +28,7 @@ public class ScreenTests
     // Waits on the job screen until the job has finished and its final state is drawn.
     private string WaitForJob()
     {
-        for (var second = 0; second < 120 && !_screen.Contains("OperationListButton") || _screen.Contains("OperationCancelButton"); second++)
+        for (var second = 0; second < 120 && (!_screen.Contains("OperationListButton") || _screen.Contains("OperationCancelButton")); second++)
             Do("wait 0.5");
         return _screen;
     }

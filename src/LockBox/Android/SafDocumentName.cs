@@ -31,7 +31,7 @@ internal static class SafDocumentName
         var extension = Path.GetExtension(value);
         // A longer "extension" is treated as part of the name and dropped rather than kept whole.
         if (extension.Length > 20) extension = "";
-        return value[..(MaximumLength - extension.Length)] + extension;
+        return KeepWhole(value, MaximumLength - extension.Length) + extension;
     }
 
     private static bool TrySplitContainerName(string name, out string stem, out string partDigits)
@@ -62,6 +62,10 @@ internal static class SafDocumentName
         // The hash is of the full stem, so two long names sharing a prefix still differ. Example:
         // limit 166 keeps 157 characters, "-", then 8 hex digits.
         var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(value))).ToLowerInvariant()[..8];
-        return value[..(maximumLength - hash.Length - 1)] + "-" + hash;
+        return KeepWhole(value, maximumLength - hash.Length - 1) + "-" + hash;
     }
+
+    // A cut between the two halves of a surrogate pair would leave an invalid string, so the pair goes whole.
+    private static string KeepWhole(string value, int length) =>
+        value[..(char.IsHighSurrogate(value[length - 1]) ? length - 1 : length)];
 }

@@ -178,9 +178,18 @@ internal sealed class SafStorage
             FileShare.Read,
             1024 * 1024,
             FileOptions.Asynchronous | FileOptions.SequentialScan);
-        // "rwt" truncates existing content; providers rejecting that mode are retried with "w",
-        // which may not truncate on every provider.
-        await using Stream output = Resolver.OpenOutputStream(document, "rwt")
+        // "rwt" truncates existing content; providers rejecting that mode, by a null or by throwing, are
+        // retried with "w", which may not truncate on every provider.
+        Stream? truncating;
+        try
+        {
+            truncating = Resolver.OpenOutputStream(document, "rwt");
+        }
+        catch (Exception)
+        {
+            truncating = null;
+        }
+        await using Stream output = truncating
             ?? Resolver.OpenOutputStream(document, "w")
             ?? throw new IOException(Localizer.Translate("ErrorMessageGeneric") + " (" + GetDisplayName(document) + ")");
         await input.CopyToAsync(output, 1024 * 1024, cancellationToken);
