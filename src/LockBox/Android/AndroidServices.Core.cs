@@ -1,10 +1,3 @@
-using System.Buffers;
-using System.IO.Compression;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Text.Encodings.Web;
-using Android.OS;
-using LockBox;
 using LockBox.Licensing;
 
 namespace LockBox.Android;

@@ -7,9 +7,6 @@ using Android.Graphics;
 using Android.OS;
 using Android.Views;
 using Android.Widget;
-using LockBox;
-using LockBox.Android;
-using Operations;
 
 namespace LockBox.Android;
 

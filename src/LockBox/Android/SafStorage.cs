@@ -1,6 +1,5 @@
 using Android.Content;
 using Android.Database;
-using Android.Net;
 using Android.Provider;
 using Uri = Android.Net.Uri;
 
