@@ -333,7 +333,9 @@ public sealed partial class MainActivity : Activity
         root.SetBackgroundColor(Color.Rgb(245, 248, 252));
 
         var header = new LinearLayout(this) { Orientation = Orientation.Horizontal };
-        header.LayoutParameters = new LinearLayout.LayoutParams(MatchParent().Width, ViewGroup.LayoutParams.WrapContent);
+        header.LayoutParameters = new LinearLayout.LayoutParams(
+            ViewGroup.LayoutParams.MatchParent,
+            ViewGroup.LayoutParams.WrapContent);
         header.SetMinimumHeight(Dp(64));
         header.SetGravity(GravityFlags.CenterVertical);
         header.SetPadding(Dp(16), Dp(8), Dp(16), Dp(8));
@@ -361,7 +363,7 @@ public sealed partial class MainActivity : Activity
         _scroll.AddView(_content);
         root.AddView(
             _scroll,
-            new LinearLayout.LayoutParams(MatchParent().Width, 0, 1));
+            new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, 0, 1));
         SetContentView(root);
     }
 
@@ -719,9 +721,10 @@ public sealed partial class MainActivity : Activity
     }
 
     private LinearLayout.LayoutParams FullWidth(int height = ViewGroup.LayoutParams.WrapContent) =>
-        new(MatchParent().Width, height);
+        new(ViewGroup.LayoutParams.MatchParent, height);
 
-    private static LinearLayout.LayoutParams MatchParent() => new(-1, -1);
+    private static LinearLayout.LayoutParams MatchParent() =>
+        new(ViewGroup.LayoutParams.MatchParent, ViewGroup.LayoutParams.MatchParent);
     // Converts dp to pixels with rounding. For example, 52 dp at density 2.75 gives 143 px.
     private int Dp(int value) => (int)Math.Round(value * Resources!.DisplayMetrics!.Density);
 

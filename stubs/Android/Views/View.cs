@@ -86,14 +86,11 @@ public class ViewGroup(Context? context) : View(context)
 
     public virtual void RemoveAllViews() => _children.Clear();
 
-    // Sizes matter only to drawing; the width is kept because the screens copy it.
-    public class LayoutParams : Java.Lang.Object
+    // Sizes matter only to drawing, so none is kept.
+    public class LayoutParams(int width, int height) : Java.Lang.Object
     {
+        public const int MatchParent = -1;
         public const int WrapContent = -2;
-
-        public LayoutParams(int width, int height) => Width = width;
-
-        public int Width { get; set; }
     }
 
     public class MarginLayoutParams(int width, int height) : LayoutParams(width, height)
