@@ -143,7 +143,7 @@ internal sealed class OperationRepository
     {
         lock (_sync)
         {
-            var interrupted = false;
+            var changed = false;
             foreach (var operation in _state.Operations)
             {
                 // A job still Running at startup was cut short by a restart. Its inputs are kept
@@ -157,7 +157,7 @@ internal sealed class OperationRepository
                     operation.WasInterrupted = true;
                     operation.InterruptionNoticeShown = false;
                     operation.RecoveryCleanupPending = true;
-                    interrupted = true;
+                    changed = true;
                     continue;
                 }
 
@@ -169,12 +169,12 @@ internal sealed class OperationRepository
                     operation.ContainsTerminalInputs())
                 {
                     operation.ClearTerminalInputs();
-                    interrupted = true;
+                    changed = true;
                 }
             }
 
             // Writes only when something changed.
-            if (interrupted)
+            if (changed)
             {
                 _store.Write(_state);
             }

@@ -109,7 +109,7 @@ internal sealed class SafStorage
         CancellationToken cancellationToken)
     {
         Uri tree = ParseUri(treeUriValue);
-        Uri root = DocumentsContract.BuildDocumentUriUsingTree(tree, DocumentsContract.GetTreeDocumentId(tree))!;
+        Uri root = RootDocumentUri(tree);
         string sourceName = SafDocumentName.Sanitize(GetDisplayName(root));
         string targetRoot = Path.Combine(targetParentDirectory, sourceName);
         Directory.CreateDirectory(targetRoot);
@@ -221,8 +221,8 @@ internal sealed class SafStorage
         CancellationToken cancellationToken,
         Action<string>? createdDocument = null)
     {
-        Uri root = ParseUri(treeUriValue);
-        await CopyDirectoryContentsAsync(sourceDirectory, RootDocumentUri(root), cancellationToken, createdDocument);
+        Uri tree = ParseUri(treeUriValue);
+        await CopyDirectoryContentsAsync(sourceDirectory, RootDocumentUri(tree), cancellationToken, createdDocument);
     }
 
     public bool DeleteDocuments(IEnumerable<string> documentUriValues)
