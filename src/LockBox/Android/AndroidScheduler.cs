@@ -183,7 +183,8 @@ internal sealed class AndroidScheduler
         try
         {
             var file = JsonSerializer.Deserialize<ExchangeFile>(buffer.ToArray());
-            if (file is not { Version: 1, Salt.Length: 16, Nonce.Length: 12, Ciphertext.Length: >= 16 })
+            if (file is not
+                { Version: 1, Salt.Length: 16, Nonce.Length: 12, Ciphertext.Length: >= ContainerEngine.TagSize })
                 throw new JsonException();
             key = DeriveKey(password, file.Salt);
             plain = ContainerEngine.Unseal(key, file.Nonce, file.Ciphertext);
