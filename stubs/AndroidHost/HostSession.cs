@@ -22,7 +22,8 @@ public sealed class HostSession
     private readonly StringBuilder _output = new();
     private Dictionary<int, string> _notifications = [];
     private Activity? _activity;
-    private int _toasts, _started;
+    private int _toasts;
+    private int _started;
     private string? _clip;
 
     public HostSession(string dataDirectory, string storageDirectory)
